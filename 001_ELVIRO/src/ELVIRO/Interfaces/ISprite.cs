@@ -1,0 +1,10 @@
+namespace ELVIRO.Interfaces
+{
+    public enum StateStatusCodes
+    {
+        Start,
+        Quit,
+        ExitedNormally,
+        Interrupted
+    }
+}
