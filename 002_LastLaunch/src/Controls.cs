@@ -177,7 +177,7 @@ namespace LastLaunch
             {
                 if (!Bindings.Save())
                     WriteLine("Controls could not be saved; they apply until the game is closed.");
-                RaiseStateEvent(this, new ELVIRO.Interfaces.StateEventArgs(ELVIRO.Interfaces.StateStatusCodes.NextStateExternalArgs, Screen.Title, "FromControls"));
+                RaiseStateEvent(this, new ELVIRO.Interfaces.StateEventArgs(ELVIRO.Interfaces.StateStatusCodes.ExitedNormally, Screen.Title, "FromControls"));
                 return;
             }
 

@@ -64,7 +64,7 @@ namespace LastLaunch
             if (++_tick >= End)
             {
                 _done = true;
-                RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.CLEAR, Screen.Title, "Logo"));
+                RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.ExitedNormally, Screen.Title, "Logo"));
             }
         }
 
@@ -84,7 +84,7 @@ namespace LastLaunch
             else
             {
                 // The painting could not be loaded: the studio's name stands in for it.
-                Fonts.Big("MELVERIX STUDIOS", W / 2, 100, Palette.Hollis, center: true);
+                Fonts.Big("MELVERIX STUDIOS", W / 2, 100, Palette.Hollis, centered: true);
             }
 
             if (brightness < 1f) Palette.Dim((byte)(255 * (1f - brightness)));

@@ -29,7 +29,8 @@ namespace LastLaunch
             ["lift"] = new[] { "key" },
             ["liftauto"] = new[] { "wait", "key" },
             ["story"] = new[] { "text", "repeat", "pause" },
-            ["terminal"] = new[] { "shock", "time" },
+            ["terminal"] = new[] { "shock", "conveyor", "time" },
+            ["conveyor"] = new[] { "name" },
             ["shock"] = ShockKeys,
             ["shockdown"] = ShockKeys,
         };

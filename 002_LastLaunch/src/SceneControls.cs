@@ -24,7 +24,7 @@ public sealed class Ember : ColorParticle
     readonly int _flickerSeed;
 
     public Ember(Room room, float x, float y, float rise, int life, Random random)
-        : base(random.Next(3) == 0 ? PrimitiveShape.Square : PrimitiveShape.Circle,
+        : base(random.Next(3) == 0 ? PrimitiveShape.Rect : PrimitiveShape.Circle,
             x, y,
             (float)(random.NextDouble() - 0.5) * 0.3f, // a sideways drift either way
             -rise,
@@ -71,7 +71,7 @@ public sealed class SmokePuff : ColorParticle
 
     public SmokePuff(Room room, float x, float y, float vx, float rise, int life,
         SDL.SDL_Color color, float startSize, float endSize)
-        : base(PrimitiveShape.Square, x, y, vx, -rise, 0, life, color, startSize)
+        : base(PrimitiveShape.Rect, x, y, vx, -rise, 0, life, color, startSize)
     {
         _room = room;
         EndSize = endSize;

@@ -176,8 +176,6 @@ namespace LastLaunch
 
     public enum ItemKind { None, ArcPistol, MedPatch, KeyPass }
 
-    public enum LiftPress { NotHere, Moved, Unlocked, Locked }
-
     public enum Screen { Title, Play, Controls, Slots, Intro, Logo }
 
     /// <summary>Which kind of sentinel robot an enemy is.</summary>
@@ -227,7 +225,7 @@ namespace LastLaunch
             }
             if (--_life <= 0) { Done = true; return; }
             if (_random.Next(3) == 0)   //a trailing glow speck: an ember left where it has just been
-                effects.AddColorParticle(PrimitiveShape.Rectangle, _x - _dir.X * 3f, _y - _dir.Y * 3f, (float)(_random.NextDouble() - .5) * .6f, (float)(_random.NextDouble() - .5) * .6f, 0f, _random.Next(6, 12), Glow, 4f);
+                effects.AddColorParticle(PrimitiveShape.Rect, _x - _dir.X * 3f, _y - _dir.Y * 3f, (float)(_random.NextDouble() - .5) * .6f, (float)(_random.NextDouble() - .5) * .6f, 0f, _random.Next(6, 12), Glow, 4f);
         }
 
         /// <summary>The impact: sparks in all directions just behind the point of impact, alternating white-blue and cyan.</summary>
@@ -238,7 +236,7 @@ namespace LastLaunch
             {
                 double angle = _random.NextDouble() * Math.PI * 2d;
                 float speed = .5f + (float)_random.NextDouble() * 1.2f;
-                effects.AddColorParticle(PrimitiveShape.Rectangle, _x - _dir.X * 2f, _y - _dir.Y * 2f, (float)Math.Cos(angle) * speed, (float)Math.Sin(angle) * speed, .05f, _random.Next(8, 16), i % 2 == 0 ? Core : Glow, 4f);
+                effects.AddColorParticle(PrimitiveShape.Rect, _x - _dir.X * 2f, _y - _dir.Y * 2f, (float)Math.Cos(angle) * speed, (float)Math.Sin(angle) * speed, .05f, _random.Next(8, 16), i % 2 == 0 ? Core : Glow, 4f);
             }
         }
 

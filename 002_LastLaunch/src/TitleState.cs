@@ -61,16 +61,16 @@ namespace LastLaunch
             switch (item)
             {
                 case ContinueItem:
-                    RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.Transition, Screen.Slots, "Continue"));
+                    RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.ExitedNormally, Screen.Slots, "Continue"));
                     break;
                 case NewGameItem:
-                    RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.Transition, Screen.Slots, "New"));
+                    RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.ExitedNormally, Screen.Slots, "New"));
                     break;
                 case ControlsItem:
-                    RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.Transition, Screen.Controls, "Controls"));
+                    RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.ExitedNormally, Screen.Controls, "Controls"));
                     break;
                 default:
-                    RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.Delete, Screen.Title, "Title"));
+                    RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.Quit, Screen.Title, "Title"));
                     break;
             }
         }
@@ -87,7 +87,7 @@ namespace LastLaunch
             else
             {
                 Palette.Fill(0, 0, W, H, Palette.VaultBack);
-                Fonts.Big("LAST LAUNCH", W / 2, FadeInTicks, Palette.Amber, center: true);
+                Fonts.Big("LAST LAUNCH", W / 2, FadeInTicks, Palette.Amber, centered: true);
             }
         }
 
@@ -107,7 +107,7 @@ namespace LastLaunch
                 int y = MenuY + i * MenuStep;
                 bool sel = i == _selected;
                 bool disabled = i == ContinueItem && !_anySave;
-                Fonts.Small(Items[i], W / 2, y, disabled ? Disabled : sel ? Palette.Amber : Palette.Grey, center: true);
+                Fonts.Small(Items[i], W / 2, y, disabled ? Disabled : sel ? Palette.Amber : Palette.Grey, centered: true);
                 if (sel)
                 {
                     int half = Fonts.SmallWidth(Items[i]) / 2, blink = _tick / 12 % 2;

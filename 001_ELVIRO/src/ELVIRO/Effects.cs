@@ -82,6 +82,9 @@ public class ColorParticle : Effect
             case PrimitiveShape.Line:
                 DrawLineShape(scrollX, scrollY, color);
                 return;
+            case PrimitiveShape.Circle:
+                DrawCircleShape(scrollX, scrollY, color);
+                return;
             default:
                 DrawRectShape(scrollX, scrollY, color);
                 return;
@@ -95,6 +98,21 @@ public class ColorParticle : Effect
         int x = (int)Math.Round(X - size / 2f) - scrollX;
         int y = (int)Math.Round(Y - size / 2f) - scrollY;
         Renderer.Instance.FillRect(x, y, size, size, color);
+    }
+
+    // A disc of diameter CurrentSize, drawn as one horizontal span per row.
+    private void DrawCircleShape(int scrollX, int scrollY, SDL.SDL_Color color)
+    {
+        float radius = CurrentSize / 2f;
+        if (radius <= 0.5f) { DrawRectShape(scrollX, scrollY, color); return; }
+        int top = (int)Math.Round(Y - radius), bottom = (int)Math.Round(Y + radius);
+        for (int row = top; row < bottom; row++)
+        {
+            float dy = row + 0.5f - Y;
+            float half = (float)Math.Sqrt(Math.Max(0f, radius * radius - dy * dy));
+            int x0 = (int)Math.Round(X - half), x1 = (int)Math.Round(X + half);
+            if (x1 > x0) Renderer.Instance.FillRect(x0 - scrollX, row - scrollY, x1 - x0, 1, color);
+        }
     }
 
     // A bar of length CurrentSize centred on the particle, along its travel direction,

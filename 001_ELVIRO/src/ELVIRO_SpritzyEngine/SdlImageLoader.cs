@@ -24,10 +24,10 @@ namespace ELVIRO
             _renderer = renderer;
         }
 
-        public (IntPtr Texture, Size Size) LoadImage(string imageFile)
+        public (IntPtr Image, Size Size) LoadImage(string imageFile)
             => CreateTexture(CreateSurfaceHandleFromFile(imageFile), _renderer);
 
-        public (IntPtr Texture, Size Size) LoadImage(ResourceInfo resource)
+        public (IntPtr Image, Size Size) LoadImage(ResourceInfo resource)
             => CreateTexture(CreateSurfaceHandleFromResource(resource), _renderer);
 
         public Surface? LoadSurfaceFromImage(string imagePath, IntPtr renderer)

@@ -282,7 +282,7 @@ public static class Bindings
     public static string NameOf(ELVIRO.InputBinding b) => b.Kind switch
     {
         ELVIRO.InputBindingKind.Key => KeyName((SDL.SDL_Scancode)b.Code),
-        ELVIRO.InputBindingKind.Mouse => "MOUSE " + b.Code,
+        ELVIRO.InputBindingKind.MouseButton => "MOUSE " + b.Code,
         ELVIRO.InputBindingKind.GamepadButton => ButtonName((SDL.SDL_GameControllerButton)b.Code),
         _ => AxisName((SDL.SDL_GameControllerAxis)b.Code, b.Kind == ELVIRO.InputBindingKind.GamepadAxisPositive),
     };

@@ -90,12 +90,12 @@ public sealed class Sentinel : IWorldDrawable
 
     public SentinelKind Kind { get; }
 
-    public int MaxHealth => Kind switch { SentinelKind.Hunter => 3, SentinelKind.Walker => 4, _ => 2 };
+    public int MaxHealth => Kind switch { SentinelKind.Hunter => 3, SentinelKind.Guard => 4, _ => 2 };
 
     public float Damage => Kind == SentinelKind.Drone ? 10f : 15f;
 
     // A4.10: walkers cross the whole plant, the drone floats above one place.
-    private float Speed => Kind switch { SentinelKind.Walker => 0.7f, SentinelKind.Hunter => 0.85f, _ => 0.7f };
+    private float Speed => Kind switch { SentinelKind.Guard => 0.7f, SentinelKind.Hunter => 0.85f, _ => 0.7f };
     private float PatrolSpeed => 0.4f;
     private float ClimbSpeed => 0.7f;
 
@@ -405,7 +405,7 @@ public sealed class Sentinel : IWorldDrawable
         var dy = dir * ClimbSpeed;
         var bb = Bounds;
         var move = default(MoveHit);
-        var hit = room.Map.MoveAndCollide(bb, 0, (int)Math.Floor(_y + dy) - bb.Y, ref move, true);
+        var hit = room.Map.MoveAndCollide(bb, 0, (int)Math.Floor(_y + dy) - bb.Y, out move, true);
         _y = Snap(move.HitY ? hit.Y : _y + dy);
         _walked += Math.Abs(dy);
         _onGround = false;
@@ -419,7 +419,7 @@ public sealed class Sentinel : IWorldDrawable
             b,
             (int)Math.Floor(_x + dx) - b.X,
             (int)Math.Floor(_y + dy) - b.Y,
-            ref move,
+            out move,
             false);
 
         _x = Snap(move.HitX ? hit.X : _x + dx);
@@ -509,7 +509,7 @@ public sealed class Sentinel : IWorldDrawable
             b,
             (int)Math.Floor(_x + dx) - b.X,
             (int)Math.Floor(_y + dy) - b.Y,
-            ref move,
+            out move,
             true);
 
         _x = Snap(move.HitX ? hit.X : _x + dx);
@@ -555,7 +555,7 @@ public sealed class Sentinel : IWorldDrawable
             var a = (-Math.PI / 2) + ((_random.NextDouble() * 2 - 1) * 1.5);
             var speed = 0.8f + (float)_random.NextDouble() * 1.8f;
             effects.Add(new Spark(room, at.X, at.Y, (float)Math.Cos(a) * speed, (float)Math.Sin(a) * speed,
-                _random.Next(40, 80), colours[i % colours.Length], ELVIRO.SDLColors.FromRgb(50, 50, 60)) { Shape = PrimitiveShape.Square, StartSize = 2f, EndSize = 1f });
+                _random.Next(40, 80), colours[i % colours.Length], ELVIRO.SDLColors.FromRgb(50, 50, 60)) { Shape = PrimitiveShape.Rect, StartSize = 2f, EndSize = 1f });
         }
 
         for (var i = 0; i < 3; i++)
@@ -627,7 +627,7 @@ public sealed class Sentinel : IWorldDrawable
     {
         if (!Art.TryGetValue(Kind, out var set))
         {
-            set = MachineArt.Load(Kind == SentinelKind.Walker ? "sprites/sentinel.png" : Kind == SentinelKind.Hunter ? "sprites/sentinel_hunter.png" : "sprites/sentinel_drone.png", "sentinels are drawn as plain boxes");
+            set = MachineArt.Load(Kind == SentinelKind.Guard ? "sprites/sentinel.png" : Kind == SentinelKind.Hunter ? "sprites/sentinel_hunter.png" : "sprites/sentinel_drone.png", "sentinels are drawn as plain boxes");
             Art[Kind] = set;
         }
 

@@ -3,6 +3,7 @@ namespace LastLaunch;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using ELVIRO;
 
 /// <summary>
 /// <para>
@@ -58,7 +59,7 @@ public sealed class SentinelNav
     /// Something solid is under the feet at (c, r). Below the map counts as a floor; off the
     /// sides or the top does not.
     /// </summary>
-    private bool Support(int c, int r) => !Inside(c, r) ? r >= _h : (_room.Map.GetFlagsAtTile(c, r) & (TileFlags.ColideTop | TileFlags.ColideAll)) != 0;
+    private bool Support(int c, int r) => !Inside(c, r) ? r >= _h : (_room.Map.GetFlagsAtTile(c, r) & (TileFlags.OneWay | TileFlags.Solid)) != 0;
 
     /// <summary>A walker could stand with its feet on (c, r).</summary>
     public bool Standable(int c, int r) => Open(c, r) && Open(c, r - 1) && Support(c, r + 1);

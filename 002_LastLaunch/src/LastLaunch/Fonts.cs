@@ -80,7 +80,7 @@ public static class Fonts
     public static int SmallWidth(string text)
     {
         MatchWindowScale();
-        return _small?.GetTextSize(text).Width ?? 0;
+        return _small?.GetTextSize(text).width ?? 0;
     }
 
     public static int SmallHeight

@@ -133,7 +133,7 @@ public sealed class IntroState : BaseState
     private void Finish()
     {
         _done = true;
-        RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.Change, Screen.Play, new object[] { "Play" }));
+        RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.ExitedNormally, Screen.Play, new object[] { "Play" }));
     }
 
     public override void Render(object sender)

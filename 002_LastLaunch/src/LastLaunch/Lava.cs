@@ -58,7 +58,7 @@ public sealed class Lava : IWorldDrawable
     {
       double angle = -Math.PI / 2 + (_random.NextDouble() * 2 - 1) * 0.9;   /// Up, roughly, with a spread.
       float speed = 0.5f + (float)_random.NextDouble() * 1.4f;
-      effects.AddColorParticle(PrimitiveShape.Pixel, where.X, where.Y, (float)Math.Cos(angle) * speed,
+      effects.AddColorParticle(PrimitiveShape.Point, where.X, where.Y, (float)Math.Cos(angle) * speed,
         (float)Math.Sin(angle) * speed, 0.06f, _random.Next(12, 26), i % 3 == 0 ? White : EmberColour, 4f);
     }
     /// A few grey puffs of smoke.

@@ -81,7 +81,7 @@ public sealed class SlotState : BaseState
         if (MenuInput.Back)
         {
             Sfx.Play("menuselect");
-            this.RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.Transition, Screen.Title, ["FromSlots"]));
+            this.RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.ExitedNormally, Screen.Title, ["FromSlots"]));
             return;
         }
         if (MenuInput.Up || MenuInput.Down)
@@ -120,7 +120,7 @@ public sealed class SlotState : BaseState
         Sfx.Play("menuselect");
         int slot = this._selected + 1;
         Progress.Current = this._newGame ? Progress.NewRun(slot, LastLaunchGame.StartRoom) : this._slots[this._selected];
-        this.RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.Transition, this._newGame ? Screen.Intro : Screen.Play, [this._newGame ? "Intro" : "Play"]));
+        this.RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.ExitedNormally, this._newGame ? Screen.Intro : Screen.Play, [this._newGame ? "Intro" : "Play"]));
     }
 
     public override void Render(object sender)

@@ -65,7 +65,7 @@ public sealed class Spark : ColorParticle
             {
                 this.VY = 0;
                 this._resting = true;
-                this.Shape = PrimitiveShape.Box; // a square of light, now it is down
+                this.Shape = PrimitiveShape.Rect; // a square of light, now it is down
             }
         }
         else if (this.VY < 0 && this._room.IsSolidPoint(this.X, below))

@@ -79,7 +79,7 @@ public sealed class SparkSource
         Sfx.PlayAt("electricspark", this.Position);
 
         // The core of it, which has no life to speak of - just lit.
-        effects.Add(new ColorParticle(PrimitiveShape.Box, this.Position.X, this.Position.Y + 2, 0, 0, 0, 7, FlashCore, 8)
+        effects.Add(new ColorParticle(PrimitiveShape.Rect, this.Position.X, this.Position.Y + 2, 0, 0, 0, 7, FlashCore, 8)
         {
             EndColor = FlashEdge,
             EndSize = 1,

@@ -15,7 +15,7 @@ public sealed class SteamPuff : ColorParticle
     private readonly Room _room;
 
     public SteamPuff(Room room, float x, float y, float vx, float vy, int life, SDL.SDL_Color color, float startSize, float endSize)
-        : base(PrimitiveShape.Box, x, y, vx, vy, 0, life, color, startSize)
+        : base(PrimitiveShape.Rect, x, y, vx, vy, 0, life, color, startSize)
     {
         this._room = room;
         this.EndSize = endSize;

@@ -97,7 +97,7 @@ public sealed class Crawler : IWorldDrawable
                 (float)Math.Cos(angle) * speed, (float)Math.Sin(angle) * speed,
                 _random.Next(50, 90), colour, SDLColors.FromRgb(60, 50, 50))
             {
-                Shape = PrimitiveShape.Square,
+                Shape = PrimitiveShape.Rect,
                 StartSize = 2f,
                 EndSize = 1f
             });
@@ -190,7 +190,7 @@ public sealed class Crawler : IWorldDrawable
         int stepX = (int)Math.Floor(_x + dx) - bounds.X;
         int stepY = (int)Math.Floor(_y + dy) - bounds.Y;
         var hit = default(MoveHit);
-        var stopped = room.Map.MoveAndCollide(bounds, stepX, stepY, ref hit, false);
+        var stopped = room.Map.MoveAndCollide(bounds, stepX, stepY, out hit, false);
         _x = hit.HitX ? stopped.X : _x + dx;
         _y = hit.HitY ? stopped.Y : _y + dy;
         // A lift passes up through the floor from below but stands on the way down.

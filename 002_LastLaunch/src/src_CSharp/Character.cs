@@ -463,7 +463,7 @@ public sealed class Character
         _remY -= moveY;
 
         var hit = new MoveHit();
-        var resolved = room.Map.MoveAndCollide(Bounds, moveX, moveY, ref hit, false);
+        var resolved = room.Map.MoveAndCollide(Bounds, moveX, moveY, out hit, false);
 
         // A moving lift can become the standing surface on the tick the player
         // crosses its shelf - resume from the shelf, otherwise the body passes
@@ -568,7 +568,7 @@ public sealed class Character
         int moveY = (int)System.Math.Truncate(_remY);
         _remY -= moveY;
         var climbHit = new MoveHit();
-        var resolvedClimbMove = room.Map.MoveAndCollide(Bounds, 0, moveY, ref climbHit, true);
+        var resolvedClimbMove = room.Map.MoveAndCollide(Bounds, 0, moveY, out climbHit, true);
         _climbDistance += System.Math.Abs(resolvedClimbMove.Y - Y);
         Drain(System.Math.Abs(resolvedClimbMove.Y - Y) * DrainPerPixelClimbed);
         Y = resolvedClimbMove.Y;

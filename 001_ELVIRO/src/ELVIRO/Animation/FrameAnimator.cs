@@ -73,7 +73,7 @@ public class FrameAnimator : IFrameAnimator
     /// Get the start and end frames for animation cycling.
     /// </summary>
     /// <returns>The start and end frames for this animation.</returns>
-    public (int start, int end) GetFrameRange()
+    public (int StartFrame, int EndFrame) GetFrameRange()
     {
         return (_startFrame, _endFrame);
     }

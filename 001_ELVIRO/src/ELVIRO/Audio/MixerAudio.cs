@@ -176,7 +176,7 @@ namespace ELVIRO.Audio
                 }
 
                 EnsureSdlAudio();
-                SDL_mixer.Mix_Init(SDL_mixer.MIX_InitFlags.MIX_INIT_FLAC | SDL_mixer.MIX_InitFlags.MIX_INIT_MP3 | SDL_mixer.MIX_InitFlags.MIX_INIT_OGG);
+                SDL_mixer.Mix_Init(SDL_mixer.MIX_INIT_FLAC | SDL_mixer.MIX_INIT_MP3 | SDL_mixer.MIX_INIT_OGG);
 
                 string deviceName = null;
                 if (deviceIndex != SystemDefaultDevice)

@@ -310,7 +310,7 @@ public class TtfFont : IDisposable
             a = 255
         };
 
-        IntPtr surface = _quality == TextQuality.Crisp
+        IntPtr surface = _quality == TextQuality.Solid
             ? SDL_ttf.TTF_RenderUTF8_Solid(_font, text, color)
             : SDL_ttf.TTF_RenderUTF8_Blended(_font, text, color);
 

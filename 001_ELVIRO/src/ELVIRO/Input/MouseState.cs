@@ -46,13 +46,13 @@ namespace ELVIRO
                     bool down = e.type == SDL.SDL_EventType.SDL_MOUSEBUTTONDOWN;
                     switch (e.button.button)
                     {
-                        case SDL.SDL_BUTTON_LEFT:
+                        case (byte)SDL.SDL_BUTTON_LEFT:
                             if (down) _leftPressed = true; else _leftReleased = true;
                             break;
-                        case SDL.SDL_BUTTON_RIGHT:
+                        case (byte)SDL.SDL_BUTTON_RIGHT:
                             if (down) _rightPressed = true; else _rightReleased = true;
                             break;
-                        case SDL.SDL_BUTTON_MIDDLE:
+                        case (byte)SDL.SDL_BUTTON_MIDDLE:
                             if (down) _middlePressed = true; else _middleReleased = true;
                             break;
                     }

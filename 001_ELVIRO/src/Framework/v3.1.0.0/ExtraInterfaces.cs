@@ -40,6 +40,7 @@ namespace ELVIRO
         Rect = 0,
         Point = 1,
         Line = 2,
+        Circle = 3,
     }
 
     public enum STARFIELD_TYPE

@@ -3,7 +3,6 @@ namespace ELVIRO.Interfaces
     using System;
     using System.Collections.Generic;
     using System.Drawing;
-    using ELVIRO.Resources;
     using SDL2;
 
     public interface IAlive

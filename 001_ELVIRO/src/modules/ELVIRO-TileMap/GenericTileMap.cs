@@ -25,7 +25,7 @@ public class GenericTileMap : BaseTileMap
 		throw new NotImplementedException("Use the parameterized Initialize method!");
 	}
 
-	public override void Initialize(int mapWidth, int mapHeight, int tileWidth, int tileHeight)
+	public void Initialize(int mapWidth, int mapHeight, int tileWidth, int tileHeight)
 	{
 		_tileMapInfo = new BaseTileMapInfo { MapWidth = mapWidth, MapHeight = mapHeight, TileWidth = tileWidth, TileHeight = tileHeight };
 

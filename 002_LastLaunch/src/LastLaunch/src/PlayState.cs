@@ -218,7 +218,7 @@ public sealed class PlayState : BaseState
     {
         if (Controls.Back)
         {
-            RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.NEXT_STATE, (Enum)Screen.Title, new object[] { "Title" }));
+            RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.ExitedNormally, (Enum)Screen.Title, new object[] { "Title" }));
             return;
         }
 
@@ -263,14 +263,14 @@ public sealed class PlayState : BaseState
                 if (_room.Next != null)
                 {
                     _progress.Level = _room.Next;
-                    RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.NEXT_STATE, (Enum)Screen.Play, new object[] { "Play" }));
+                    RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.ExitedNormally, (Enum)Screen.Play, new object[] { "Play" }));
                 }
                 else
                 {
                     _progress.Completed = true;
                     _progress.Checkpoint = null;
                     _progress.Save();
-                    RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.NEXT_STATE, (Enum)Screen.Title, new object[] { "Title" }));
+                    RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.ExitedNormally, (Enum)Screen.Title, new object[] { "Title" }));
                 }
             }
             return;
@@ -733,7 +733,7 @@ public sealed class PlayState : BaseState
                 bool passHeld = c.Inventory != null && c.Inventory.HasPassFor(lift.Key);
                 string used = lift.Key;
                 var outcome = lift.Press(c.Bounds, passHeld, input.UpPressed);
-                if (outcome == LiftPress.None) continue;
+                if (outcome == LiftPress.NotHere) continue;
                 _passUsedAtLift |= passKey;
                 if (outcome == LiftPress.Unlocked)
                 {
@@ -818,7 +818,7 @@ public sealed class PlayState : BaseState
             {
                 bool passHeld = c.Inventory != null && c.Inventory.HasPassFor(door.Key);
                 var outcome = door.Press(c.Bounds, passHeld);
-                if (outcome == DoorPress.None) continue;
+                if (outcome == DoorPress.NotHere) continue;
                 pressed = true;
                 if (outcome == DoorPress.Unlocked)
                 {
@@ -850,7 +850,7 @@ public sealed class PlayState : BaseState
             foreach (var terminal in _room.Terminals)
             {
                 var used = terminal.Use(c);
-                if (used == TerminalUse.None) continue;
+                if (used == TerminalUse.NotHere) continue;
                 if (used == TerminalUse.Done) Toast(terminal.Machine?.Status ?? "NO MACHINE ON THIS TERMINAL");
                 else if (used == TerminalUse.NotHollis)
                     Toast(_coop ? "ONLY HOL-15 CAN LINK TO A TERMINAL" : "ONLY HOL-15 CAN LINK TO A TERMINAL (TAB SWAPS)");
@@ -1021,7 +1021,7 @@ public sealed class PlayState : BaseState
         // 1. Drop anything she chose to set down, and pick anything she has walked into.
         if (_wren.Dropped is var drop && drop.HasValue)
         {
-            _room.Items.Add(new ItemPickup(drop.Value.Kind, drop.Value.At, fresh: true, colorKey: drop.Value.Key, facing: _wren.Facing));
+            _room.Items.Add(new ItemPickup(drop.Value.item, drop.Value.at, justDropped: true, key: drop.Value.context, toss: _wren.Facing));
             Sfx.PlayAt("itemdrop", _wren.Center);
         }
 
@@ -1050,8 +1050,8 @@ public sealed class PlayState : BaseState
                 && !_room.Lava.Touches(new Rectangle((int)home.X - 4, (int)home.Y - 8, 8, 8)))
             {
                 kept.Add(new ItemPickup(ItemKind.KeyPass, home, false, item.Key, false));
-                _effects.Burst(ParticleShapes.Circle, home.X, home.Y - 4, 12, 0.6f, 1.6f,
-                    0.05f, 30, Inventory.KeyColour(item.Key), 2f, count: 12);
+                _effects.Burst(PrimitiveShape.Circle, home.X, home.Y - 4, 12, 0.6f, 1.6f,
+                    0.05f, 30, Inventory.KeyColour(item.Key), 2f, null, 12);
                 Sfx.PlayAt("terminal", new PointF(home.X, home.Y - 4));
                 Toast("THE " + Inventory.NameOf(ItemKind.KeyPass, item.Key) + " RETURNED TO WHERE IT WAS FOUND");
             }
@@ -1064,7 +1064,7 @@ public sealed class PlayState : BaseState
             Toast($"+{(int)Math.Round(_wren.Healed)} HEALTH");
             Sfx.PlayAt("heal", _wren.Center);
             for (int i = 0; i < 14; i++)
-                _effects.AddColorParticle(ParticleShapes.Square,
+                _effects.AddColorParticle(PrimitiveShape.Rect,
                     _wren.X + _random.Next(-2, _wren.Width + 2), _wren.Y + _random.Next(0, _wren.Height),
                     (float)(_random.NextDouble() - 0.5) * 0.3f, -0.3f - (float)_random.NextDouble() * 0.5f,
                     0f, _random.Next(20, 40), Palette.ChargeGood, 4f);
@@ -1077,7 +1077,7 @@ public sealed class PlayState : BaseState
             _bolts.Add(new Bolt(flash, aim, _random));
             Sfx.Play("pistol");
             for (int i = 0; i < 3; i++)
-                _effects.AddColorParticle(ParticleShapes.Square, flash.X, flash.Y, aim.X * 0.8f + (float)(_random.NextDouble() - 0.5),
+                _effects.AddColorParticle(PrimitiveShape.Rect, flash.X, flash.Y, aim.X * 0.8f + (float)(_random.NextDouble() - 0.5),
                     aim.Y * 0.8f + (float)(_random.NextDouble() - 0.5), 0f, _random.Next(4, 8), Bolt.Core, 4f);
         }
 
@@ -1136,7 +1136,7 @@ public sealed class PlayState : BaseState
             for (int i = 0; i < 10; i++)
             {
                 float dust = (float)(_random.NextDouble() - 0.5) * 1.6f;
-                _effects.AddColorParticle(ParticleShapes.Circle,
+                _effects.AddColorParticle(PrimitiveShape.Circle,
                     foot.X + _random.Next(-4, 5), foot.Y - 1,
                     dust, -0.2f - (float)_random.NextDouble() * 0.4f, -0.005f,
                     _random.Next(18, 30), SDLColors.FromRgb(150, 140, 128, 160), 3f);
