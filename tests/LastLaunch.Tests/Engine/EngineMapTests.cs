@@ -37,6 +37,7 @@ public class EngineMapTests
             iso.Render(renderer, 0, 0);
             Assert.Equal(Green, Pixel(6, 6));   // cell (1, 0) half a tile right and down
             Assert.Equal(Black, Pixel(14, 2));
+            Assert.Equal(new Point(1, 0), iso.ScreenToTile(8, 8));   // the middle of that diamond picks its cell
 
             // .map + .png
             var room = new BaseTileMap(renderer, null, 32, 16, Data("room"));

@@ -287,7 +287,7 @@ public class IsometricTileMap : GenericTileMap
 	private Point InverseTransform(int screenX, int screenY, int offsetX, int offsetY)
 	{
 		double halfW = TileWidth / 2.0, halfH = TileHeight / 2.0;
-		double unscrolledX = screenX + offsetX;
+		double unscrolledX = screenX + offsetX - halfW; // a diamond's top corner is half a tile right of its cell's point
 		double unscrolledY = screenY + offsetY;
 		// Undo the diamond rotation to get the cell directions.
 		double a = unscrolledX / halfW; // x - y
