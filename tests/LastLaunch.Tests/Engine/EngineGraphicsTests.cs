@@ -71,6 +71,11 @@ public class EngineGraphicsTests
             backdrop.Draw(camera.ScrollX, camera.ScrollY, 32, 16);      // 30 - 40 / 2
             Assert.Equal(EngineScreen.Blue, EngineScreen.Pixel(11, 1));
             Assert.Equal(EngineScreen.Red, EngineScreen.Pixel(9, 1));
+
+            Renderer.Instance.ToggleFullscreen();
+            Assert.True(Renderer.Instance.IsFullscreen);
+            Renderer.Instance.ToggleFullscreen();
+            Assert.False(Renderer.Instance.IsFullscreen);
         }
         finally { Renderer.Instance.Shutdown(); }
     }
