@@ -6,7 +6,7 @@ using Xunit;
 
 namespace LastLaunch.Tests.Engine;
 
-/// <summary>B12: an OBJ model with its MTL colours and a textured cube, drawn by Renderer3D into a RenderTarget.</summary>
+/// <summary>B12: an OBJ model with its MTL colours and picture, and a textured cube,, drawn by Renderer3D into a RenderTarget.</summary>
 public class Engine3DTests
 {
     [Fact]
@@ -17,6 +17,7 @@ public class Engine3DTests
         {
             Mesh quad = ObjLoader.Load(Path.Combine(AppContext.BaseDirectory, "Data", "engine-b", "quad.obj"), renderer);
             Assert.Equal(2, quad.TriangleCount);
+            Assert.NotEqual(IntPtr.Zero, quad.Texture);   // gray.png, from the MTL
             var cube = new Object3D(Mesh.Cube(0.6f))
             {
                 Position = new Vec3(1.7f, 0f, 0f),
@@ -40,8 +41,9 @@ public class Engine3DTests
             var lowerLeft = EnginePixels.At(px, 64, 25, 27);
             var upperRight = EnginePixels.At(px, 64, 39, 21);
             var onCube = EnginePixels.At(px, 64, 58, 24);
-            Assert.True(lowerLeft.r > 100 && lowerLeft.g == 0 && lowerLeft.b == 0, $"lower left {lowerLeft}");
-            Assert.True(upperRight.b > 100 && upperRight.r == 0 && upperRight.g == 0, $"upper right {upperRight}");
+            // Lit red 163, halved by the gray picture.
+            Assert.True(lowerLeft.r is > 40 and < 120 && lowerLeft.g == 0 && lowerLeft.b == 0, $"lower left {lowerLeft}");
+            Assert.True(upperRight.b is > 40 and < 120 && upperRight.r == 0 && upperRight.g == 0, $"upper right {upperRight}");
             Assert.True(onCube.g > 100 && onCube.r == 0 && onCube.b == 0, $"cube {onCube}");
             Assert.Equal((0, 0, 0), EnginePixels.At(px, 64, 32, 14));   // above the turned square
             Assert.Equal((0, 0, 0), EnginePixels.At(px, 64, 8, 24));

@@ -136,6 +136,7 @@ public class EngineFontUiTests
             Assert.Equal((theme.Panel.r, theme.Panel.g, theme.Panel.b), EnginePixels.At(px, 320, 300, 100));
 
             PushKey(SDL.SDL_Scancode.SDL_SCANCODE_RETURN);
+            Push(new SDL.SDL_Event { type = SDL.SDL_EventType.SDL_QUIT });   // bounds the modal loop should Enter be missed
             Assert.Equal(0, Dialog.AskModal(game, "Quit?", "Really quit?", "Yes", "No", "Later"));
         }
         finally
