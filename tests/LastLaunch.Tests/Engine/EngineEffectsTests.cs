@@ -94,7 +94,8 @@ public class EngineEffectsTests
             var after = Drawn();
             Assert.True(before.Count > 10);
             Assert.False(before.SetEquals(after));
-            Assert.Equal(before.Select(p => p.Item1).ToHashSet(), after.Select(p => p.Item1).ToHashSet());
+            // Each star lower down its own column by its speed (1 or 2), or wrapped round to the top.
+            Assert.All(after, p => Assert.True(p.Item2 < 2 || before.Contains((p.Item1, p.Item2 - 1)) || before.Contains((p.Item1, p.Item2 - 2))));
         }
         finally { Renderer.Instance.Shutdown(); }
     }
