@@ -18,6 +18,8 @@ public sealed class LastLaunchGame : GameBase
 
   /// The map a fresh game starts on.
   public static string StartRoom { get; set; } = "rooms/vault_01.tilemap.json";
+  /// The first screen: the logo, or play at once on a room named on the command line.
+  public static Screen FirstScreen { get; set; } = Screen.Logo;
   /// The one SDL renderer, shared by every object's draw code.
   public static IntPtr SdlRenderer => Renderer.Instance.SDLRenderer;
 
@@ -46,7 +48,7 @@ public sealed class LastLaunchGame : GameBase
     RegisterState(Screen.Slots, typeof(SlotState));
     RegisterState(Screen.Intro, typeof(IntroState));
     RegisterState(Screen.Logo, typeof(LogoState));
-    ChangeGameState(Screen.Logo, null);
+    ChangeGameState(FirstScreen, null);
     return true;
   }
 

@@ -13,7 +13,10 @@ namespace LastLaunch
             {
                 // A level named on the command line is started straight away.
                 if (args.Length > 0 && !string.IsNullOrWhiteSpace(args[0]))
+                {
                     LastLaunchGame.StartRoom = args[0];
+                    LastLaunchGame.FirstScreen = Screen.Play;
+                }
                 new LastLaunchGame().StartGame();
                 return 0;
             }
