@@ -19,6 +19,7 @@ public class FrontEndTests
     internal static LastLaunchGame AtTitle()
     {
         var game = Headless.Start();
+        Assert.IsType<LogoState>(game.CurrentState);
         game.Tick(30);
         game.Press(SDL_SCANCODE_RETURN);
         game.Tick(80);                                  // far short of the logo's own length

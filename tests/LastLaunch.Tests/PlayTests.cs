@@ -18,10 +18,9 @@ public class PlayTests
     public void ANewGameFromTheTitleOpensTheVault_PPausesIt_EscLeavesForTheTitle()
     {
         Headless.ClearData();
-        var game = Headless.Start();
+        var game = FrontEndTests.AtTitle();
         try
         {
-            game.ToTitle();
             game.Press(K.SDL_SCANCODE_RETURN);   // NEW GAME
             game.Press(K.SDL_SCANCODE_RETURN);   // slot 1
             game.Press(K.SDL_SCANCODE_ESCAPE);   // skips the intro
@@ -337,10 +336,9 @@ public class PlayTests
         }
         finally { game.Stop(); }
 
-        game = Headless.Start();
+        game = FrontEndTests.AtTitle();
         try
         {
-            game.ToTitle();
             game.Press(K.SDL_SCANCODE_RETURN);   // CONTINUE
             game.Press(K.SDL_SCANCODE_RETURN);   // the saved slot
             var again = Assert.IsType<PlayState>(game.CurrentState);
@@ -419,14 +417,6 @@ static class PlayRun
         Progress.Current = Progress.NewRun(1, Vault1);
         game.ChangeGameState(Screen.Play, null, "Play");
         return (game, Assert.IsType<PlayState>(game.CurrentState));
-    }
-
-    /// <summary>From the logo to the title, as the player skips it.</summary>
-    public static void ToTitle(this GameBase game)
-    {
-        game.Tick(30);
-        game.Press(K.SDL_SCANCODE_RETURN);
-        game.Tick(120);
     }
 
     public static T Get<T>(this PlayState play, string field) =>

@@ -7,40 +7,12 @@ using Xunit;
 
 namespace LastLaunch.Tests;
 
-/// <summary>A small window under SDL's dummy driver, the engine tests' files, and pixels read back.</summary>
-internal static class EngineScreen
-{
-    public static readonly (byte, byte, byte) Black = (0, 0, 0), Red = (255, 0, 0), Green = (0, 255, 0), Blue = (0, 0, 255);
-
-    public static string Data(string file) => Path.Combine(AppContext.BaseDirectory, "Data", "engine-a", file);
-
-    public static IntPtr Open(int width = 32, int height = 16)
-    {
-        Renderer.Instance.Initialize("engine test", new RendererSettings { LogicalWidth = width, LogicalHeight = height, Vsync = false });
-        Renderer.Instance.ClearScreen(0, 0, 0, 255);
-        return Renderer.Instance.SDLRenderer;
-    }
-
-    public static SDL.SDL_Color Color((byte R, byte G, byte B) c) => new() { r = c.R, g = c.G, b = c.B, a = 255 };
-
-    /// <summary>The colour at a pixel of what the renderer is drawing to.</summary>
-    public static (byte, byte, byte) Pixel(int x, int y)
-    {
-        var rect = new SDL.SDL_Rect { x = x, y = y, w = 1, h = 1 };
-        var pixel = new uint[1];
-        var pin = GCHandle.Alloc(pixel, GCHandleType.Pinned);
-        try { Assert.Equal(0, SDL.SDL_RenderReadPixels(Renderer.Instance.SDLRenderer, ref rect, SDL.SDL_PIXELFORMAT_ARGB8888, pin.AddrOfPinnedObject(), 4)); }
-        finally { pin.Free(); }
-        return ((byte)(pixel[0] >> 16), (byte)(pixel[0] >> 8), (byte)pixel[0]);
-    }
-}
-
 public class EngineGraphicsTests
 {
     [Fact]
     public void B2_TheCameraZoomsARenderTargetOntoTheWindowAndParallaxLags()
     {
-        var renderer = EngineScreen.Open(32, 16);
+        var renderer = EnginePixels.Open(32, 16);
         try
         {
             var camera = new Camera(32, 16) { Smoothing = 1f, Zoom = 2f };
@@ -56,21 +28,21 @@ public class EngineGraphicsTests
 
             using var target = new RenderTarget(32, 16);
             Assert.True(target.Begin());
-            target.Clear(EngineScreen.Color(EngineScreen.Black));
-            Renderer.Instance.FillRect(48 - camera.ScrollX, 24 - camera.ScrollY, 8, 8, EngineScreen.Color(EngineScreen.Red));
-            Renderer.Instance.DrawLine(0, 31 - camera.ScrollY, 31, 31 - camera.ScrollY, EngineScreen.Color(EngineScreen.Green));
+            target.Clear(EnginePixels.Color(EnginePixels.Black));
+            Renderer.Instance.FillRect(48 - camera.ScrollX, 24 - camera.ScrollY, 8, 8, EnginePixels.Color(EnginePixels.Red));
+            Renderer.Instance.DrawLine(0, 31 - camera.ScrollY, 31, 31 - camera.ScrollY, EnginePixels.Color(EnginePixels.Green));
             target.End();
             Renderer.Instance.ClearScreen(0, 0, 0, 255);
             target.DrawZoomed(camera);
-            Assert.Equal(EngineScreen.Red, EngineScreen.Pixel(2, 2));      // the world's 8 px square fills half the view
-            Assert.Equal(EngineScreen.Red, EngineScreen.Pixel(15, 13));
-            Assert.Equal(EngineScreen.Black, EngineScreen.Pixel(20, 2));
-            Assert.Equal(EngineScreen.Green, EngineScreen.Pixel(20, 15));  // the world's last row, two pixels high
+            Assert.Equal(EnginePixels.Red, EnginePixels.Pixel(2, 2));      // the world's 8 px square fills half the view
+            Assert.Equal(EnginePixels.Red, EnginePixels.Pixel(15, 13));
+            Assert.Equal(EnginePixels.Black, EnginePixels.Pixel(20, 2));
+            Assert.Equal(EnginePixels.Green, EnginePixels.Pixel(20, 15));  // the world's last row, two pixels high
 
-            var backdrop = new ParallaxLayer(new SpriteBase(renderer, EngineScreen.Data("blue.png"))) { X = 30, FactorX = 0.5f, FactorY = 0f };
+            var backdrop = new ParallaxLayer(new SpriteBase(renderer, EnginePixels.Data("blue.png"))) { X = 30, FactorX = 0.5f, FactorY = 0f };
             backdrop.Draw(camera.ScrollX, camera.ScrollY, 32, 16);      // 30 - 40 / 2
-            Assert.Equal(EngineScreen.Blue, EngineScreen.Pixel(11, 1));
-            Assert.Equal(EngineScreen.Red, EngineScreen.Pixel(9, 1));
+            Assert.Equal(EnginePixels.Blue, EnginePixels.Pixel(11, 1));
+            Assert.Equal(EnginePixels.Red, EnginePixels.Pixel(9, 1));
 
             Renderer.Instance.ToggleFullscreen();
             Assert.True(Renderer.Instance.IsFullscreen);
@@ -83,17 +55,17 @@ public class EngineGraphicsTests
     [Fact]
     public void B3_ImagesLoadFromFilesEmbeddedResourcesAndTheAssetsFolder()
     {
-        var renderer = EngineScreen.Open();
+        var renderer = EnginePixels.Open(32, 16);
         try
         {
             var loader = new SdlImageLoader(renderer);
-            var (image, size) = loader.LoadImage(EngineScreen.Data("sheet.png"));
+            var (image, size) = loader.LoadImage(EnginePixels.Data("sheet.png"));
             Assert.Equal(new Size(16, 8), size);
             var where = new SDL.SDL_Rect { x = 0, y = 0, w = 16, h = 8 };
             SDL.SDL_RenderCopy(renderer, image, IntPtr.Zero, ref where);
-            Assert.Equal(EngineScreen.Red, EngineScreen.Pixel(1, 1));
-            Assert.Equal(EngineScreen.Green, EngineScreen.Pixel(12, 6));
-            Assert.Equal(IntPtr.Zero, loader.LoadImage(EngineScreen.Data("level.txt")).Image);   // not an image: no texture, no throw
+            Assert.Equal(EnginePixels.Red, EnginePixels.Pixel(1, 1));
+            Assert.Equal(EnginePixels.Green, EnginePixels.Pixel(12, 6));
+            Assert.Equal(IntPtr.Zero, loader.LoadImage(EnginePixels.Data("level.txt")).Image);   // not an image: no texture, no throw
 
             ResourceInfo.Assembly = typeof(LastLaunchGame).Assembly;
             var tiles = new ResourceInfo("Assets/rooms/vault_tiles.png");
@@ -116,35 +88,35 @@ public class EngineGraphicsTests
     [Fact]
     public void B4_SpritesAnimateSheetsCutTilesAndScrollingSpritesScroll()
     {
-        var renderer = EngineScreen.Open();
+        var renderer = EnginePixels.Open(32, 16);
         try
         {
-            var sprite = new SpriteBase(renderer, new[] { EngineScreen.Data("red.png"), EngineScreen.Data("blue.png") });
+            var sprite = new SpriteBase(renderer, new[] { EnginePixels.Data("red.png"), EnginePixels.Data("blue.png") });
             sprite.AnimationManager.AddAnimation(new FrameAnimator(0, 1, 5) { Loop = true });
             sprite.Move(2, 2);
             sprite.Draw();
-            Assert.Equal(EngineScreen.Red, EngineScreen.Pixel(3, 3));
+            Assert.Equal(EnginePixels.Red, EnginePixels.Pixel(3, 3));
             Thread.Sleep(20);
             sprite.Update(default);
             sprite.Draw();
-            Assert.Equal(EngineScreen.Blue, EngineScreen.Pixel(3, 3));
+            Assert.Equal(EnginePixels.Blue, EnginePixels.Pixel(3, 3));
             Thread.Sleep(20);
             sprite.Update(default);
             Assert.Equal(0, sprite.AnimationManager.GetCurrentAnimator().CurrentFrame);   // looped
 
-            var sheet = new SpriteSheet(renderer, EngineScreen.Data("sheet.png"),
+            var sheet = new SpriteSheet(renderer, EnginePixels.Data("sheet.png"),
                 new List<BaseTile> { new() { Index = 7, XOffset = 8, YOffset = 0, Width = 8, Height = 8 } });
             sheet.Draw(10, 0, 7);
-            Assert.Equal(EngineScreen.Green, EngineScreen.Pixel(11, 1));
+            Assert.Equal(EnginePixels.Green, EnginePixels.Pixel(11, 1));
             Assert.Equal(new Point(14, 4), sheet.MidSprite);
 
-            var strip = new ScrollingSprite(renderer, EngineScreen.Data("sheet.png"), 4, ScrollDirection.Left, 32, 16);
+            var strip = new ScrollingSprite(renderer, EnginePixels.Data("sheet.png"), 4, ScrollDirection.Left, 32, 16);
             strip.Move(0, 8);
             strip.Update(default);
             strip.Draw();
-            Assert.Equal(EngineScreen.Red, EngineScreen.Pixel(1, 9));     // the image has moved 4 px left
-            Assert.Equal(EngineScreen.Green, EngineScreen.Pixel(5, 9));
-            Assert.Equal(EngineScreen.Red, EngineScreen.Pixel(13, 9));    // and the next copy follows it
+            Assert.Equal(EnginePixels.Red, EnginePixels.Pixel(1, 9));     // the image has moved 4 px left
+            Assert.Equal(EnginePixels.Green, EnginePixels.Pixel(5, 9));
+            Assert.Equal(EnginePixels.Red, EnginePixels.Pixel(13, 9));    // and the next copy follows it
         }
         finally { Renderer.Instance.Shutdown(); }
     }

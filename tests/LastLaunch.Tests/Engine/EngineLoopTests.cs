@@ -15,7 +15,7 @@ public class EngineLoopTests
     {
         public override bool Initialize()
         {
-            EngineScreen.Open();
+            EnginePixels.Open(32, 16);
             ClearColor = new SDL.SDL_Color { r = 0, g = 0, b = 255, a = 255 };
             SetLogicFPS(240);
             RegisterState<PlayScreen>(Screen.Play);
@@ -79,8 +79,8 @@ public class EngineLoopTests
             game.PumpInput();
             game.RenderFrame(() =>
             {
-                Assert.Equal(EngineScreen.Red, EngineScreen.Pixel(1, 1));     // the state's frame
-                Assert.Equal(EngineScreen.Blue, EngineScreen.Pixel(10, 10));   // over the game's clear colour
+                Assert.Equal(EnginePixels.Red, EnginePixels.Pixel(1, 1));     // the state's frame
+                Assert.Equal(EnginePixels.Blue, EnginePixels.Pixel(10, 10));   // over the game's clear colour
             });
             game.OnLogic(game);
             Assert.True(game.IsExiting);

@@ -2,7 +2,7 @@ using System.Drawing;
 using ELVIRO;
 using ELVIRO.Interfaces;
 using Xunit;
-using static LastLaunch.Tests.EngineScreen;
+using static LastLaunch.Tests.EnginePixels;
 
 namespace LastLaunch.Tests;
 
