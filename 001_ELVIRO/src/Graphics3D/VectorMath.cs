@@ -84,7 +84,7 @@ public struct Mat4
         float y = M21 * p.X + M22 * p.Y + M23 * p.Z + M24;
         float z = M31 * p.X + M32 * p.Y + M33 * p.Z + M34;
         float w = M41 * p.X + M42 * p.Y + M43 * p.Z + M44;
-        return w != 0f && w != 1f ? new Vec3(x / w, y / w, z / w) : new Vec3(x, y, z);
+        return w != 0f ? new Vec3(x / w, y / w, z / w) : new Vec3(x, y, z);
     }
 
     public static Mat4 operator *(Mat4 a, Mat4 b)
