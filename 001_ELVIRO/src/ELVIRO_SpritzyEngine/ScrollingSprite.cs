@@ -42,8 +42,6 @@ namespace ELVIRO
             _isPaused = false;
             _screenWidth = Renderer.Instance.DisplayWidth;
             _screenHeight = Renderer.Instance.DisplayHeight;
-
-            LoadFrames(imagePaths); //Load all images at once.
         }
 
         public ScrollingSprite(nint renderer, string imagePath, int scrollSpeed, ScrollDirection scrollDirection, int screenWidth, int screenHeight)
@@ -56,7 +54,6 @@ namespace ELVIRO
             _isPaused = false;
             _screenWidth = screenWidth > 0 ? screenWidth : throw new ArgumentException("ScreenWidth must be positive.");
             _screenHeight = screenHeight > 0 ? screenHeight : throw new ArgumentException("ScreenHeight must be positive.");
-            LoadFrame(imagePath);
         }
 
         public ScrollingSprite(nint renderer, ResourceInfo imagePath, int scrollSpeed, ScrollDirection scrollDirection, int screenWidth, int screenHeight)
@@ -69,7 +66,6 @@ namespace ELVIRO
             _isPaused = false;
             _screenWidth = screenWidth > 0 ? screenWidth : throw new ArgumentException("ScreenWidth must be positive.");
             _screenHeight = screenHeight > 0 ? screenHeight : throw new ArgumentException("ScreenHeight must be positive.");
-            LoadFrame(imagePath);
         }
 
         //Loads an image into a new texture frame and records its size. 

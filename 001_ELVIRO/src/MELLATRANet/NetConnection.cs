@@ -195,6 +195,7 @@ namespace ELVIRO.Net
                 // connection is over and the owner needs to be told so it can clean up.
                 //
                 _connected = false;
+                _client.Close();
                 RaiseClosedOnce();
             }
         }

@@ -167,7 +167,8 @@ namespace ELVIRO.UI {
         }
 
         public override void HandleMouseMove(int x, int y) {
-            if (IsPressed && MouseInput.Instance.LeftMouse)
+            // a double-click's select-all (click tick reset) holds while its button stays down
+            if (IsPressed && MouseInput.Instance.LeftMouse && _lastClickTick != -1000)
                 MoveCaret(IndexAt(x - AbsoluteBounds.X - 6 + _scrollX), true);
         }
 

@@ -50,12 +50,12 @@ public class EngineFontUiTests
 
     private static void Push(SDL.SDL_Event e) => Assert.Equal(1, SDL.SDL_PushEvent(ref e));
 
-    private static void Click(GameBase game, UiManager ui, int x, int y)
+    private static void Click(GameBase game, UiManager ui, int x, int y, bool hold = false)
     {
         var e = new SDL.SDL_Event { type = SDL.SDL_EventType.SDL_MOUSEMOTION };
         e.motion.x = x; e.motion.y = y;
         Push(e);
-        foreach (var type in new[] { SDL.SDL_EventType.SDL_MOUSEBUTTONDOWN, SDL.SDL_EventType.SDL_MOUSEBUTTONUP })
+        foreach (var type in hold ? new[] { SDL.SDL_EventType.SDL_MOUSEBUTTONDOWN } : new[] { SDL.SDL_EventType.SDL_MOUSEBUTTONDOWN, SDL.SDL_EventType.SDL_MOUSEBUTTONUP })
         {
             e = new SDL.SDL_Event { type = type };
             e.button.button = (byte)SDL.SDL_BUTTON_LEFT; e.button.x = x; e.button.y = y;
@@ -128,6 +128,12 @@ public class EngineFontUiTests
             Assert.Equal("hi", box.Text);
             Assert.Same(box, ui.Focus);
             Assert.Equal("n=1", label.Text);
+
+            for (int i = 0; i < 30; i++) { game.PumpInput(); ui.Update(); }   // past the double-click time
+            Click(game, ui, 20, 133);
+            Click(game, ui, 20, 133, hold: true);   // a double-click between h and i, held
+            for (int i = 0; i < 3; i++) { game.PumpInput(); ui.Update(); }
+            Assert.Equal("hi", box.SelectedText);
 
             Renderer.Instance.ClearScreen(0, 0, 0, 255);
             ui.Draw();

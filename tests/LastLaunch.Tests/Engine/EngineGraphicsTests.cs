@@ -111,6 +111,7 @@ public class EngineGraphicsTests
             Assert.Equal(new Point(14, 4), sheet.MidSprite);
 
             var strip = new ScrollingSprite(renderer, EnginePixels.Data("sheet.png"), 4, ScrollDirection.Left, 32, 16);
+            Assert.Equal(1, strip.FrameCount);   // one image, loaded once
             strip.Move(0, 8);
             strip.Update(default);
             strip.Draw();

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using ELVIRO.Net;
 using Xunit;
@@ -57,6 +58,8 @@ public class EngineNetTests
             var gone = Next(fromServer);
             Assert.Equal((NetEventType.Disconnected, joined.ConnectionId), (gone.Type, gone.ConnectionId));
             Assert.Empty(server.Connections);
+            Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(),
+                c => c.LocalEndPoint.Port == port && c.State == TcpState.CloseWait);   // the server closed its socket
         }
         finally
         {
