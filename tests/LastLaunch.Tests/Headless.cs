@@ -34,11 +34,10 @@ public static class Headless
         Input.Default.Source = Keys;
     }
 
-    /// <summary>An empty saves and bindings folder.</summary>
+    /// <summary>No saves and bindings folder, as on a new machine: the game makes it.</summary>
     public static void ClearData()
     {
         if (Directory.Exists(DataHome)) Directory.Delete(DataHome, true);
-        Directory.CreateDirectory(DataHome);   // .NET names the folder only once it exists
     }
 
     /// <summary>The game as <see cref="Program"/> starts it, initialised, on its first screen.</summary>

@@ -276,6 +276,8 @@ public class PlayTests
         try
         {
             Assert.True(game.TickUntil(() => play.Room().Crawlers.Exists(c => c.Flipped), 300));
+            var debris = (List<Debris>)typeof(Quakes).GetField("_debris", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(play.Get<Quakes>("_quakes"))!;
+            Assert.True(game.TickUntil(() => debris.Exists(d => d.Falling), 150));   // rock falls from the roof
             game.Tick(60);
             Assert.True(play.Get<int>("_evacWait") > 300);   // it sounded at 300 ticks and waits 45-75 s now
         }
@@ -326,6 +328,7 @@ public class PlayTests
             hollis.Place(34, 28);
             game.Tick(2);
             Assert.Equal(point.Id, SaveSlots.Read(1, out _)!.Checkpoint!.SavePoint);
+            Assert.True(File.Exists(Path.Combine(Headless.DataHome, "LastLaunch", "save1.json")));   // in the data folder
 
             wren.Place(37, 12);
             game.Hold(20, K.SDL_SCANCODE_D);   // into the live barrier

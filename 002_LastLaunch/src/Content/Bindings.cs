@@ -172,7 +172,7 @@ public static class Bindings
     }
 
     public static string Folder => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LastLaunch");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "LastLaunch");
 
     private static string FileFor(BindingTab tab) => Path.Combine(Folder, tab == BindingTab.Player1
         ? "controls_p1.json" : tab == BindingTab.Player2 ? "controls_p2.json" : "controls_general.json");
