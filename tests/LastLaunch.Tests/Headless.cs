@@ -21,6 +21,9 @@ public static class Headless
 
     public static readonly string DataHome = Path.Combine(Path.GetTempPath(), "lastlaunch-tests-" + Environment.ProcessId);
 
+    /// <summary>XDG_CONFIG_HOME, not there until the game makes it, as on a new machine.</summary>
+    public static readonly string ConfigHome = Path.Combine(DataHome, "config");
+
     public static readonly SimulatedKeyboardSource Keys = new();
 
     [ModuleInitializer]
@@ -29,15 +32,16 @@ public static class Headless
         // SDL reads the C environment, .NET's folders the managed one.
         setenv("SDL_VIDEODRIVER", "dummy", 1);
         setenv("SDL_AUDIODRIVER", "dummy", 1);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", DataHome);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
         ClearData();
         Input.Default.Source = Keys;
     }
 
-    /// <summary>No saves and bindings folder, as on a new machine: the game makes it.</summary>
+    /// <summary>An empty folder for the tests' own files, with no saves and bindings folder in it.</summary>
     public static void ClearData()
     {
         if (Directory.Exists(DataHome)) Directory.Delete(DataHome, true);
+        Directory.CreateDirectory(DataHome);
     }
 
     /// <summary>The game as <see cref="Program"/> starts it, initialised, on its first screen.</summary>

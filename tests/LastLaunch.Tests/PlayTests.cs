@@ -328,7 +328,7 @@ public class PlayTests
             hollis.Place(34, 28);
             game.Tick(2);
             Assert.Equal(point.Id, SaveSlots.Read(1, out _)!.Checkpoint!.SavePoint);
-            Assert.True(File.Exists(Path.Combine(Headless.DataHome, "LastLaunch", "save1.json")));   // in the data folder
+            Assert.True(File.Exists(Path.Combine(Headless.ConfigHome, "LastLaunch", "save1.json")));   // in the data folder
 
             wren.Place(37, 12);
             game.Hold(20, K.SDL_SCANCODE_D);   // into the live barrier
