@@ -167,7 +167,7 @@ namespace ELVIRO
                 public int QueueSound(string filename, uint deviceidx = 0)
                 {
                         if (string.IsNullOrEmpty(filename))
-                                return 0;
+                                return Add(IntPtr.Zero);   // an empty slot of its own, silent
 
                         MixerAudio.EnsureOpen(deviceidx == 0 ? DefaultDeviceIndex : deviceidx);
                         return Add(MixerAudio.LoadChunk(filename));
@@ -180,7 +180,7 @@ namespace ELVIRO
                 public int QueueSound(string filename)
                 {
                         if (string.IsNullOrEmpty(filename))
-                                return 0;
+                                return Add(IntPtr.Zero);   // an empty slot of its own, silent
 
                         MixerAudio.EnsureOpen(DefaultDeviceIndex);
                         return Add(MixerAudio.LoadChunk(filename));

@@ -163,7 +163,7 @@ namespace ELVIRO
             if (name == null)
                 throw new ArgumentNullException(nameof(name));
 
-            if (!_effects.TryGetValue(name, out var e))
+            if (!_effects.TryGetValue(name, out var e) && Enabled)
                 throw new ArgumentException($"No sound named '{name}' was added to this pool.", nameof(name));
 
             if (!Enabled || e.Ids == null)

@@ -97,9 +97,11 @@ namespace ELVIRO
             base.Update(e);
             if (_isPaused) return;
             _scrollOffset += _scrollSpeed;
+            // Scrolling right or down, the next frame comes in from the left or top, in place after its own size.
+            int frame = (_scrollDirection == ScrollDirection.Right || _scrollDirection == ScrollDirection.Down) ? (_currentFrame + 1) % _textures.Count : _currentFrame;
             int frameDimension = (_scrollDirection == ScrollDirection.Left || _scrollDirection == ScrollDirection.Right)
-                ? _frameWidths[_currentFrame]
-                : _frameHeights[_currentFrame];
+                ? _frameWidths[frame]
+                : _frameHeights[frame];
 
             if (_scrollOffset >= frameDimension)
             {
@@ -129,7 +131,7 @@ namespace ELVIRO
 
                 case ScrollDirection.Right:
                     destinationRect1 = new SDL.SDL_Rect { x = X + _scrollOffset, y = Y, w = currentFrameWidth, h = currentFrameHeight };
-                    destinationRect2 = new SDL.SDL_Rect { x = X + _scrollOffset - currentFrameWidth, y = Y, w = nextFrameWidth, h = nextFrameHeight };
+                    destinationRect2 = new SDL.SDL_Rect { x = X + _scrollOffset - nextFrameWidth, y = Y, w = nextFrameWidth, h = nextFrameHeight };
                     break;
 
                 case ScrollDirection.Up:
@@ -139,7 +141,7 @@ namespace ELVIRO
 
                 case ScrollDirection.Down:
                     destinationRect1 = new SDL.SDL_Rect { x = X, y = Y + _scrollOffset, w = currentFrameWidth, h = currentFrameHeight };
-                    destinationRect2 = new SDL.SDL_Rect { x = X, y = Y + _scrollOffset - currentFrameHeight, w = nextFrameWidth, h = nextFrameHeight };
+                    destinationRect2 = new SDL.SDL_Rect { x = X, y = Y + _scrollOffset - nextFrameHeight, w = nextFrameWidth, h = nextFrameHeight };
                     break;
 
                 default:

@@ -90,7 +90,7 @@ public static class ObjLoader
                 case "vt":
                     RequireParts(parts, 2, lineNo, "a texture coordinate needs u v");
                     uvs.Add(new Vec2(Number(parts[1], lineNo),
-                                     parts.Length > 2 ? 1f - Number(parts[2], lineNo) : 0f));
+                                     parts.Length > 2 ? 1f - Number(parts[2], lineNo) : 1f));
                     break;
                 case "f":
                     RequireParts(parts, 4, lineNo, "a face needs at least 3 corners");

@@ -128,6 +128,7 @@ namespace ELVIRO.Net
             }
             catch (SocketException ex)
             {
+                client.Close();
                 LastError = ex;
                 _state = NetClientState.Failed;
                 return;
@@ -137,6 +138,7 @@ namespace ELVIRO.Net
                 // TcpClient.Connect takes an int port, but a port out of a valid range is possible,
                 // so rather than handing back an unexpected error type it's reported as a failure.
                 //
+                client.Close();
                 LastError = ex;
                 _state = NetClientState.Failed;
                 return;
@@ -149,6 +151,7 @@ namespace ELVIRO.Net
             _state = NetClientState.Connected;
 
             _events.Enqueue(new NetEvent(NetEventType.Connected, 0));
+            connection.Start();
         }
 
         private void OnMessageReceived(NetConnection connection, byte[] message)

@@ -59,6 +59,13 @@ namespace ELVIRO.Net
                 IsBackground = true,
                 Name = "ELVIRO.Net connection " + id
             };
+        }
+
+        /// <summary>
+        /// Starts receiving, once the owner has attached its handlers, so that no message or close is missed.
+        /// </summary>
+        internal void Start()
+        {
             _receiveThread.Start();
         }
 

@@ -163,10 +163,10 @@ namespace ELVIRO.Net
                 catch (SocketException)
                 {
                     // Stop() closes the listener out from under a blocked AcceptTcpClient, which
-                    // surfaces here as an error, so ending the loop like this is how a normal
-                    // shutdown is expected to look.
+                    // surfaces here as an error; the loop's own test then ends it, as a normal
+                    // shutdown is expected to look. While still running, it was one failed accept.
                     //
-                    break;
+                    continue;
                 }
                 catch (ObjectDisposedException)
                 {
@@ -181,6 +181,13 @@ namespace ELVIRO.Net
 
                 _connections[id] = connection;
                 _events.Enqueue(new NetEvent(NetEventType.Connected, id));
+                connection.Start();
+
+                if (!_running)
+                {
+                    // Stop() ran while this client was being accepted, after it disconnected the others.
+                    connection.Disconnect();
+                }
             }
         }
 

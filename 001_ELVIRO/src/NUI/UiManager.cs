@@ -53,6 +53,7 @@ namespace ELVIRO.UI {
             if (_focus != null) {
                 _focus.HandleFocusGained();
                 if (_focus.AcceptsText) TextInput.Instance.Start();
+                else TextInput.Instance.Stop();
             }
             else {
                 TextInput.Instance.Stop();

@@ -96,6 +96,9 @@ public class EngineEffectsTests
             Assert.False(before.SetEquals(after));
             // Each star lower down its own column by its speed (1 or 2), or wrapped round to the top.
             Assert.All(after, p => Assert.True(p.Item2 < 2 || before.Contains((p.Item1, p.Item2 - 1)) || before.Contains((p.Item1, p.Item2 - 2))));
+
+            // Out from the centre with a void wider than the screen: no place on it is left, and that ends.
+            new StarField(STARFIELD_TYPE.CENTER_OUT, EnginePixels.Sprite(1, 1), 30, 1, 3, 40).Update(default);
         }
         finally { Renderer.Instance.Shutdown(); }
     }

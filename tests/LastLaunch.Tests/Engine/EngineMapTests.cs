@@ -38,6 +38,11 @@ public class EngineMapTests
             Assert.Equal(Green, Pixel(6, 6));   // cell (1, 0) half a tile right and down
             Assert.Equal(Black, Pixel(14, 2));
             Assert.Equal(new Point(1, 0), iso.ScreenToTile(8, 8));   // the middle of that diamond picks its cell
+            iso.SetLayerScroll(0, 0f, 0f);   // a layer that stays put while the map scrolls far away
+            iso.SetLocation(40, 40);
+            Renderer.Instance.ClearScreen(0, 0, 0, 255);
+            iso.Render(renderer, 0, 0);
+            Assert.Equal(Green, Pixel(6, 6));
 
             // .map + .png
             var room = new BaseTileMap(renderer, null, 32, 16, Data("room"));

@@ -66,5 +66,30 @@ public class EngineNetTests
             client.Disconnect();
             server.Stop();
         }
+
+        // A peer that sends one message and hangs up as soon as it connects: the receiving end hears
+        // the connect, the message and the close, in that order, every time.
+        var greeter = new TcpListener(IPAddress.Loopback, 0);
+        var quickServer = new NetServer();
+        greeter.Start();
+        quickServer.Start(port);
+        try
+        {
+            for (int n = 0; n < 40; n++)
+            {
+                var quick = new NetClient();
+                quick.Connect("127.0.0.1", ((IPEndPoint)greeter.LocalEndpoint).Port);
+                using (var peer = greeter.AcceptTcpClient()) peer.GetStream().Write([1, 0, 0, 0, 42]);
+                using (var peer = new TcpClient("127.0.0.1", port)) peer.GetStream().Write([1, 0, 0, 0, 7]);
+                foreach (Func<(bool, NetEvent)> poll in new Func<(bool, NetEvent)>[] { () => (quick.TryGetNextEvent(out var e), e), () => (quickServer.TryGetNextEvent(out var e), e) })
+                    Assert.Equal([NetEventType.Connected, NetEventType.Message, NetEventType.Disconnected], new[] { Next(poll).Type, Next(poll).Type, Next(poll).Type });
+                Assert.Equal(NetClientState.Disconnected, quick.State);
+            }
+        }
+        finally
+        {
+            greeter.Stop();
+            quickServer.Stop();
+        }
     }
 }

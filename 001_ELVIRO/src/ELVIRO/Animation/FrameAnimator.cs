@@ -130,7 +130,7 @@ public class FrameAnimator : IFrameAnimator
     public void SetCurrentFrame(int frame)
     {
         if (frame < _startFrame || frame > _endFrame)
-            throw new ArgumentOutOfRangeException(
+            throw new ArgumentOutOfRangeException(nameof(frame), frame,
                 $"Frame {frame} is outside the bounds from {_startFrame} to {_endFrame}");
 
         CurrentFrame = frame;

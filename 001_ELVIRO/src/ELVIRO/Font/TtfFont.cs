@@ -13,6 +13,10 @@
 public class TtfFont : IDisposable
 {
     private static int instanceCount;
+    // Set while SDL_ttf runs because this class started it; only then does the last font quit it.
+    private static bool startedTtf;
+    // A font left to the finalizer is closed on its thread: the count and SDL_ttf's start and quit go one at a time.
+    private static readonly object ttfLock = new object();
 
     private IntPtr _font;
     private IntPtr _fontMemory;
@@ -395,27 +399,32 @@ public class TtfFont : IDisposable
         }
 
         // Clean up unmanaged resources
-        if (_font != IntPtr.Zero)
+        lock (ttfLock)
         {
-            SDL_ttf.TTF_CloseFont(_font);
-            _font = IntPtr.Zero;
-        }
+            if (_font != IntPtr.Zero)
+            {
+                SDL_ttf.TTF_CloseFont(_font);
+                _font = IntPtr.Zero;
+            }
 
-        if (_fontMemory != IntPtr.Zero)
-        {
-            Marshal.FreeHGlobal(_fontMemory);
-            _fontMemory = IntPtr.Zero;
-        }
+            if (_fontMemory != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(_fontMemory);
+                _fontMemory = IntPtr.Zero;
+            }
 
-        if (_counted == true)
-        {
-            _counted = false;
+            if (_counted == true)
+            {
+                _counted = false;
 
-            instanceCount--;
+                instanceCount--;
 
-            if (instanceCount == 0 && SDL_ttf.TTF_WasInit() != 0)
-
-                SDL_ttf.TTF_Quit();
+                if (instanceCount == 0 && startedTtf && SDL_ttf.TTF_WasInit() != 0)
+                {
+                    SDL_ttf.TTF_Quit();
+                    startedTtf = false;
+                }
+            }
         }
     }
 
@@ -426,32 +435,36 @@ public class TtfFont : IDisposable
 
     private void Open(Func<IntPtr> open, string what)
     {
-        bool tookOverTtf = false;
-
-        if (SDL_ttf.TTF_WasInit() == 0)
+        lock (ttfLock)
         {
-            if (SDL_ttf.TTF_Init() < 0)
-                throw new Exception($"Failed to initialize SDL_ttf: {SDL.SDL_GetError()}");
+            bool tookOverTtf = false;
 
-            tookOverTtf = true;
+            if (SDL_ttf.TTF_WasInit() == 0)
+            {
+                if (SDL_ttf.TTF_Init() < 0)
+                    throw new Exception($"Failed to initialize SDL_ttf: {SDL.SDL_GetError()}");
+
+                tookOverTtf = true;
+            }
+
+            _font = open();
+
+            if (_font == IntPtr.Zero)
+            {
+                string error = SDL.SDL_GetError();
+
+                // Don't leave SDL_ttf running if this class started it.
+                if (tookOverTtf && instanceCount == 0)
+                    SDL_ttf.TTF_Quit();
+
+                throw new Exception($"Failed to load font {what}: {error}");
+            }
+
+            startedTtf |= tookOverTtf;
+            instanceCount++;
+
+            _counted = true;
         }
-
-        _font = open();
-
-        if (_font == IntPtr.Zero)
-        {
-            string error = SDL.SDL_GetError();
-
-            // Don't leave SDL_ttf running if this class started it.
-            if (tookOverTtf && instanceCount == 0)
-                SDL_ttf.TTF_Quit();
-
-            throw new Exception($"Failed to load font {what}: {error}");
-        }
-
-        instanceCount++;
-
-        _counted = true;
     }
 
     private sealed class CachedText

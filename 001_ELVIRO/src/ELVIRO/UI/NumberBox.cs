@@ -29,7 +29,7 @@ public class NumberBox : Widget
     }
     public double Min { get => _min; set { _min = value; Value = _value; } }
     public double Max { get => _max; set { _max = value; Value = _value; } }
-    public int Decimals { get => _decimals; set { _decimals = Math.Max(0, value); ShowValue(); } }
+    public int Decimals { get => _decimals; set { _decimals = Math.Max(0, value); Value = _value; } }
     public double Value
     {
         get => _value;

@@ -57,16 +57,18 @@ namespace ELVIRO
                 _sprite.Draw((int)_starfield[i].X, (int)_starfield[i].Y);
         }
 
-        private void OffsetPolarStarIncrement(Point3DVector v, int multiplier = 1)
+        // A star sent back out from the centre is not checked again: one that lands off the screen
+        // is sent out anew on the next update, so a void wider than the screen can't recurse forever.
+        private void OffsetPolarStarIncrement(Point3DVector v, int multiplier = 1, bool respawn = true)
         {
             v.X += (float)Math.Cos(v.theta) * v.Z * multiplier;
             v.Y += (float)Math.Sin(v.theta) * v.Z * multiplier;
-            if (v.X < 0 || v.X > Renderer.Instance.DisplayWidth || v.Y < 0 || v.Y > Renderer.Instance.DisplayHeight)
+            if (respawn && (v.X < 0 || v.X > Renderer.Instance.DisplayWidth || v.Y < 0 || v.Y > Renderer.Instance.DisplayHeight))
             {
                 v.X = Renderer.Instance.DisplayWidth / 2;
                 v.Y = Renderer.Instance.DisplayHeight / 2;
                 v.theta = (float)((_rnd.Next(628) - 314) / 100d);
-                OffsetPolarStarIncrement(v, _voidSize + _rnd.Next(Renderer.Instance.DisplayWidth));
+                OffsetPolarStarIncrement(v, _voidSize + _rnd.Next(Renderer.Instance.DisplayWidth), false);
             }
         }
 

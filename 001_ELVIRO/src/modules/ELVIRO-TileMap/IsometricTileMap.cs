@@ -83,14 +83,21 @@ public class IsometricTileMap : GenericTileMap
 
 		VisibleTileRange(MapXOffset, MapYOffset, out int minX, out int minY, out int maxX, out int maxY);
 
-		// The visible layers, resolved once per frame.
+		// The visible layers, resolved once per frame, each with the cells its own offset puts on screen.
 		var drawLayers = new List<LayerData>();
 		var drawScrolled = new List<Point>();
+		var drawRanges = new List<Rectangle>();
 		foreach (LayerData layerData in _layerData)
 		{
 			if (!layerData.Visible) continue;
 			drawLayers.Add(layerData);
 			drawScrolled.Add(new Point(ScrolledOffset(MapXOffset, layerData.ScrollFactorX), ScrolledOffset(MapYOffset, layerData.ScrollFactorY)));
+			VisibleTileRange(drawScrolled[^1].X, drawScrolled[^1].Y, out int layerMinX, out int layerMinY, out int layerMaxX, out int layerMaxY);
+			drawRanges.Add(Rectangle.FromLTRB(layerMinX, layerMinY, layerMaxX, layerMaxY));
+			minX = Math.Min(minX, layerMinX);
+			minY = Math.Min(minY, layerMinY);
+			maxX = Math.Max(maxX, layerMaxX);
+			maxY = Math.Max(maxY, layerMaxY);
 		}
 
 		// 2. Flat tiles of every visible layer, layer by layer.
@@ -99,9 +106,10 @@ public class IsometricTileMap : GenericTileMap
 			var layerData = drawLayers[i];
 			int scrolledOffsetX = drawScrolled[i].X;
 			int scrolledOffsetY = drawScrolled[i].Y;
-			for (int y = minY; y <= maxY; y++)
+			Rectangle range = drawRanges[i];
+			for (int y = range.Top; y <= range.Bottom; y++)
 			{
-				for (int x = minX; x <= maxX; x++)
+				for (int x = range.Left; x <= range.Right; x++)
 				{
 					int tile = GetFrameFromMap(layerData.Map, x, y);
 					if (tile == -1)
@@ -143,12 +151,13 @@ public class IsometricTileMap : GenericTileMap
 		int lastBand = maxX + maxY;
 		for (int band = firstBand; band <= lastBand; band++)
 		{
-			int xFrom = Math.Max(minX, band - maxY);
-			int xTo = Math.Min(maxX, band - minY);
 			for (int i = 0; i < drawLayers.Count; i++)
 			{
 				var layerData = drawLayers[i];
 				var scrolled = drawScrolled[i];
+				Rectangle range = drawRanges[i];
+				int xFrom = Math.Max(range.Left, band - range.Bottom);
+				int xTo = Math.Min(range.Right, band - range.Top);
 				for (int x = xFrom; x <= xTo; x++)
 				{
 					int y = band - x;
