@@ -103,7 +103,7 @@ public static class Sfx
     /// not silence.</summary>
     public static bool Has(string name)
     {
-        return !StandIns.ContainsKey(name);
+        return !StandIns.ContainsKey(name) && GameAssets.Exists($"sounds/{name}.wav");
     }
 
     private static void Add(string name, int copies, float volume)

@@ -53,6 +53,19 @@ public class ControlsTests
             game.Press(SDL_SCANCODE_RETURN);
             game.Press(SDL_SCANCODE_F5);
             Assert.Equal((int)SDL_SCANCODE_F5, Bindings.Get(Bindings.Rows(BindingTab.Player2)[0], false, 0)!.Value.Code);
+
+            game.Press(SDL_SCANCODE_E);                                    // GENERAL: Pause's first pad cell
+            game.Press(SDL_SCANCODE_RIGHT);
+            game.Press(SDL_SCANCODE_RIGHT);
+            game.Press(SDL_SCANCODE_RETURN);
+            var left = SDL.SDL_GameControllerButton.SDL_CONTROLLER_BUTTON_DPAD_LEFT;
+            SDL.SDL_JoystickSetVirtualButton(joystick, (int)left, 1);
+            game.Tick();
+            SDL.SDL_JoystickSetVirtualButton(joystick, (int)left, 0);
+            game.Tick();
+            var start = SDL.SDL_GameControllerButton.SDL_CONTROLLER_BUTTON_START;   // both players' Move left take Pause's button
+            Assert.Equal(InputBinding.GamepadButton(start, 0), Bindings.Get(p1[0], true, 0)!.Value);
+            Assert.Equal(InputBinding.GamepadButton(start, 1), Bindings.Get(Bindings.Rows(BindingTab.Player2)[0], true, 0)!.Value);
             game.Press(SDL_SCANCODE_ESCAPE);                               // saves and goes back
             Assert.IsType<TitleState>(game.CurrentState);
         }

@@ -382,6 +382,9 @@ public class PlayTests
         try
         {
             Character wren = play.Wren(), hollis = play.Hollis();
+            wren.Place(34, 28);
+            hollis.Place(34, 28);
+            game.Tick(2);   // the save point on the way
             hollis.Place(35, 12);
             game.Press(K.SDL_SCANCODE_TAB);
             game.Press(K.SDL_SCANCODE_W);   // cuts the barrier by the hatch
@@ -392,7 +395,12 @@ public class PlayTests
             game.Tick(2);
             Assert.Equal(1000, Progress.Current.Score);
 
-            game.Press(K.SDL_SCANCODE_RETURN);
+            var log = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(log);
+            try { game.Press(K.SDL_SCANCODE_RETURN); }
+            finally { Console.SetOut(console); }
+            Assert.DoesNotContain("The save is at", log.ToString());   // the vault's checkpoint stays behind
             var bay = Assert.IsType<PlayState>(game.CurrentState);
             Assert.NotSame(play, bay);
             Assert.Equal("THE LAUNCH BAY", bay.Room().Name);

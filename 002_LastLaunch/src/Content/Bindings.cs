@@ -130,7 +130,7 @@ public static class Bindings
                     placed = true;
                     break;
                 }
-                if (placed) break;
+                if (placed && row.Tab != BindingTab.General) break;   // a General pad input can sit on both players' rows
             }
         }
 

@@ -445,8 +445,9 @@ public sealed class Character
             _coyote = 0;
         }
 
-        // Releasing the jump early cuts the arc short for tap-vs-hold control.
-        if (VY < 0f && (input == null || !input.JumpHeld))
+        // Releasing the jump early cuts the arc short for tap-vs-hold control; a hop with
+        // no control (hurt, stunned) keeps its arc.
+        if (VY < 0f && input != null && !input.JumpHeld)
             VY *= JumpCutFactor;
 
         VY = System.Math.Min(VY + Gravity, MaxFall);

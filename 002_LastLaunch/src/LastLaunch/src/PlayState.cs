@@ -263,6 +263,7 @@ public sealed class PlayState : BaseState
                 if (_room.Next != null)
                 {
                     _progress.Level = _room.Next;
+                    _progress.Checkpoint = null;
                     RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.ExitedNormally, (Enum)Screen.Play, new object[] { "Play" }));
                 }
                 else
