@@ -103,7 +103,7 @@ public static class Sfx
     /// not silence.</summary>
     public static bool Has(string name)
     {
-        return !StandIns.ContainsKey(name) && GameAssets.Exists($"sounds/{name}.wav");
+        return GameAssets.Exists($"sounds/{name}.wav");   // a stand-in is only set where this file is missing
     }
 
     private static void Add(string name, int copies, float volume)
