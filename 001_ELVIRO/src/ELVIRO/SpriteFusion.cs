@@ -186,10 +186,10 @@ namespace ELVIRO.SpriteFusion
         // Builds one BaseTile for each distinct tile id the map uses. Only the tiles the map
         // actually drops in need building.
         //
-        internal List<BaseTile> GetMELLATRATiles(int SheetWidth, int SheetHeight)
+        internal List<BaseTile> GetBaseTiles(int SheetWidth, int SheetHeight)
         {
             Point[] offsets = GetFrameOffsets(SheetWidth, SheetHeight);
-            Dictionary<int, BaseTile> thesetiles = new Dictionary<int, BaseTile>();
+            Dictionary<int, BaseTile> tilesById = new Dictionary<int, BaseTile>();
             int layerIndex = 0;
 
             foreach (Layer layer in Layers!)
@@ -203,7 +203,7 @@ namespace ELVIRO.SpriteFusion
                         throw new InvalidDataException($"Layer '{layer.Name}' uses tile id {tileid}, but the sprite sheet only has {offsets.Length} tiles ({SheetWidth} x {SheetHeight} pixels at tile size {TileSize}).");
                     }
 
-                    BaseTile tiledata = new BaseTile
+                    BaseTile baseTile = new BaseTile
                     {
                         Layer = layerIndex,
                         Index = tileid,
@@ -214,13 +214,13 @@ namespace ELVIRO.SpriteFusion
                         Height = TileSize
                     };
 
-                    thesetiles[tileid] = tiledata;
+                    tilesById[tileid] = baseTile;
                 }
 
                 layerIndex++;
             }
 
-            return thesetiles.Select(x => x.Value).ToList();
+            return tilesById.Select(x => x.Value).ToList();
         }
 
         // Ids are written in the file as text. The golden rule is to always validate and error handle

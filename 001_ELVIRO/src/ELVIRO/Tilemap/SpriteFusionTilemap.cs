@@ -26,6 +26,6 @@ public class SpriteFusionTilemap : BaseTileMap, ITileMap
 
 		_spriteSheet = new SpriteSheet(_renderer, _baseName + ".png");
 
-		_spriteSheet.Tiles = info.GetMELLATRATiles(_spriteSheet.SheetWidth, _spriteSheet.SheetHeight);
+		_spriteSheet.Tiles = info.GetBaseTiles(_spriteSheet.SheetWidth, _spriteSheet.SheetHeight);
 	}
 }
