@@ -409,11 +409,11 @@ namespace ELVIRO
         public bool SetTile(int layer, int tileX, int tileY, int tile)
         {
             int[,] map = LayerAt(layer).Map;
-            if (tile < -1)
+            if (tile < NODRAW)
             {
                 throw new ArgumentException($"A tile index is 0 or more, or NODRAW (-1) for an empty cell; got {tile}.", nameof(tile));
             }
-            if (tile != -1 && _spriteSheet != null && !_spriteSheet.HasTile(tile))
+            if (tile != NODRAW && _spriteSheet != null && !_spriteSheet.HasTile(tile))
             {
                 throw new ArgumentException($"The sprite sheet has no tile with index {tile}.", nameof(tile));
             }
@@ -1262,7 +1262,7 @@ namespace ELVIRO
                 {
                     switch (Map[y, x])
                     {
-                        case -1:
+                        case NODRAW:
                             sb.Append(" ");
                             continue;
                         case 0:

@@ -106,7 +106,7 @@ public class GenericTileMap : BaseTileMap
 	{
 		LayerData layer = CreateLayer(width, height);
 		Random rng = new Random();
-		FillMap(layer.Map, -1);
+		FillMap(layer.Map, NODRAW);
 
 		for (int x = 0; x < width; x++)
 		{

@@ -58,7 +58,7 @@ public class IsometricTileMap : GenericTileMap
 			{
 				int y = band - x;
 				int tile = GetFrameFromMap(mapLayer.Map, x, y);
-				if (tile == -1)
+				if (tile == NODRAW)
 					continue;
 				Point screen = TileToScreen(x, y, offsetX, offsetY);
 				int drawnTile = GetDrawnTile(tile);
@@ -112,7 +112,7 @@ public class IsometricTileMap : GenericTileMap
 				for (int x = range.Left; x <= range.Right; x++)
 				{
 					int tile = GetFrameFromMap(layerData.Map, x, y);
-					if (tile == -1)
+					if (tile == NODRAW)
 						continue;
 					int drawnTile = GetDrawnTile(tile);
 					if (IsTallTile(drawnTile))
@@ -162,7 +162,7 @@ public class IsometricTileMap : GenericTileMap
 				{
 					int y = band - x;
 					int tile = GetFrameFromMap(layerData.Map, x, y);
-					if (tile == -1)
+					if (tile == NODRAW)
 						continue;
 					int drawnTile = GetDrawnTile(tile);
 					if (!IsTallTile(drawnTile))

@@ -218,7 +218,7 @@ public sealed class TextMap
         foreach (TextMapLegend.LayerDef def in _legend.Layers)
         {
             BaseTileMap.LayerData layer = GenericTileMap.CreateLayer(Width, Height, def.Collides, def.Name);
-            GenericTileMap.FillMap(layer.Map, -1);
+            GenericTileMap.FillMap(layer.Map, BaseTileMap.NODRAW);
             result.Add(layer);
             byName[def.Name] = layer;
         }
@@ -238,7 +238,7 @@ public sealed class TextMap
                     int tile = part.Choose != null ? part.Choose(cell) : part.Tile;
 
                     // A tile number is 0 or more; -1 means nothing is drawn.
-                    if (tile < -1)
+                    if (tile < BaseTileMap.NODRAW)
                         throw new InvalidDataException($"{Source}: the tile for '{c}' at column {x + 1}, row {y + 1} came out as {tile} (a tile number is 0 or more, or NODRAW).");
                     byName[part.Layer].Map[y, x] = tile;
                 }
