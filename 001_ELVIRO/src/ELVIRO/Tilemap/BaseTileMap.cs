@@ -752,14 +752,14 @@ namespace ELVIRO
                 bottom = Math.Min(bottom, MapHeight - 1);
             }
             // A downward move stops on one-way tiles too, unless the entity drops through them.
-            bool throughOneWay = !horizontal && d > 0 && !dropThrough;
+            bool stopsOnOneWay = !horizontal && d > 0 && !dropThrough;
             for (int mapY = top; mapY <= bottom; mapY++)
             {
               for (int mapX = left; mapX <= right; mapX++)
               {
                 TileFlags flags = FlagsAtTile(mapX, mapY);
                 // Solid stops every move; one-way tiles stop only a downward move.
-                if ((flags & TileFlags.Solid) == 0 && !(throughOneWay && (flags & TileFlags.OneWay) != 0))
+                if ((flags & TileFlags.Solid) == 0 && !(stopsOnOneWay && (flags & TileFlags.OneWay) != 0))
                 {
                     continue;
                 }
@@ -1202,11 +1202,11 @@ namespace ELVIRO
             {
               for (int mapX = start; mapX < end; mapX++)
               {
-                  int drawnFrame = GetFrameFromMap(mapLayer.Map, mapX, mapY);
-                  if (drawnFrame is not NODRAW)
+                  int tile = GetFrameFromMap(mapLayer.Map, mapX, mapY);
+                  if (tile is not NODRAW)
                   {
                       Point cell = TileToScreen(mapX, mapY, offsetX, offsetY);
-                      int frame = GetDrawnTile(drawnFrame);
+                      int frame = GetDrawnTile(tile);
                       Point art = ArtDrawPosition(cell, frame);
                       _spriteSheet.Draw(art.X, art.Y, frame);
                     }
