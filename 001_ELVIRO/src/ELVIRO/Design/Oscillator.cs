@@ -10,11 +10,11 @@ public class Oscillator : IOscillator
     private float _acc;
     private readonly float _max;
 
-    /// <summary>Creates an oscillator that bounces between -<paramref name="maxAcc"/> and +<paramref name="maxAcc"/>, <paramref name="acceleration"/> per step.</summary>
-    public Oscillator(float acceleration, float maxAcc)
+    /// <summary>Creates an oscillator that bounces between -<paramref name="maxSpeed"/> and +<paramref name="maxSpeed"/>, <paramref name="acceleration"/> per step.</summary>
+    public Oscillator(float acceleration, float maxSpeed)
     {
         _acc = acceleration;
-        _max = maxAcc;
+        _max = maxSpeed;
     }
 
     /// <summary>The current speed; each call adds one more step to it.</summary>
