@@ -103,7 +103,7 @@ public class FrameAnimator : IFrameAnimator
     /// <returns><c>false</c> when the end frame was passed in this update, <c>true</c> otherwise.</returns>
     public bool Update()
     {
-        var looping = true;
+        var endNotPassed = true;
         if (TimeForNextFrame)
         {
             CurrentFrame++;
@@ -112,14 +112,14 @@ public class FrameAnimator : IFrameAnimator
             if (CurrentFrame > _endFrame)
             {
                 CurrentFrame = Loop ? _startFrame : _endFrame;
-                looping = false;
+                endNotPassed = false;
             }
 
             // Reset timer.
             _animationTimer.Restart();
         }
 
-        return looping;
+        return endNotPassed;
     }
 
     /// <summary>
