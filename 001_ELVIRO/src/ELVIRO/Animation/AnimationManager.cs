@@ -39,8 +39,7 @@ public class AnimationManager : IAnimationManager
     /// </summary>
     public void RestartAnimation()
     {
-        var a = GetCurrentAnimator();
-        a?.Restart();
+        GetCurrentAnimator()?.Restart();
     }
 
     /// <summary>
@@ -49,8 +48,7 @@ public class AnimationManager : IAnimationManager
     /// <returns>The result of the current animator's update, or <c>false</c> when there is none.</returns>
     public bool Update()
     {
-        var a = GetCurrentAnimator();
-        return a?.Update() ?? false;
+        return GetCurrentAnimator()?.Update() ?? false;
     }
 
     /// <summary>
