@@ -37,7 +37,7 @@ namespace ELVIRO.Interfaces
         /// Describes the constructor arguments for this object.
         /// </summary>
         /// <value>The constructor arguments.</value>
-        /// <remarks>Used between switches of a <see cref="ELVIRO.IGameScreenModule"/>.</remarks>
+        /// <remarks>Used between switches of a <see cref="IGameState"/>.</remarks>
         public object[] ConstructorArgs { get; private set; }
         /// <summary>
         /// Describes the <see cref="System.Enum"/> for this object.

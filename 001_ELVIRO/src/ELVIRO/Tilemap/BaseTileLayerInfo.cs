@@ -6,7 +6,7 @@ using System.Text.Json.Serialization;
 namespace ELVIRO;
 
 /// <summary>
-/// The data for one layer of a tile map (<see cref="TileSetInfo"/>): its tiles, whether they
+/// The data for one layer of a tile map (<see cref="BaseTileMapInfo"/>): its tiles, whether they
 /// collide (<see cref="Collides"/>), and which tile goes where in
 /// <see cref="Layout"/>.
 /// </summary>
