@@ -94,9 +94,9 @@ namespace ELVIRO.Audio
                 bool paused = playing && SDL2.SDL_mixer.Mix_Paused(_channel) != 0;
                 return string.Format(
                     "samples={0} outputRate={1}Hz format=0x{2:X4} channels={3} buffer={4} device=\"{5}\" mixerChannel={6} state={7} volume={8} rate={9}",
-                    (object)_samples.Length, (object)MixerAudio.Frequency, (object)MixerAudio.Format, (object)MixerAudio.Channels,
-                    (object)MixerAudio.OpenedBufferFrames, (object)MixerAudio.DeviceName, (object)_channel,
-                    (object)(paused ? "Paused" : playing ? "Playing" : "Stopped"), (object)_volume, (object)_playbackRate);
+                    _samples.Length, MixerAudio.Frequency, MixerAudio.Format, MixerAudio.Channels,
+                    MixerAudio.OpenedBufferFrames, MixerAudio.DeviceName, _channel,
+                    paused ? "Paused" : playing ? "Playing" : "Stopped", _volume, _playbackRate);
             }
         }
 

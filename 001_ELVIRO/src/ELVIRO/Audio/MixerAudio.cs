@@ -380,7 +380,7 @@ namespace ELVIRO.Audio
             }
 
             var native = Marshal.PtrToStructure<SDL_mixer.Mix_Chunk>(chunk);
-            double frames = (double)(native.alen / (uint)BytesPerFrame);
+            double frames = native.alen / (uint)BytesPerFrame;
             return System.TimeSpan.FromSeconds(frames / Frequency);
         }
 

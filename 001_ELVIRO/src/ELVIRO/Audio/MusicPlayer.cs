@@ -160,7 +160,7 @@ public static class MusicPlayer
     {
         try
         {
-            MixerAudio.EnsureOpen(0xFFFFFFFF);
+            MixerAudio.EnsureOpen(MixerAudio.SystemDefaultDevice);
             if (!_hooked)
             {
                 _hooked = true;

@@ -200,9 +200,7 @@ namespace ELVIRO
                 /// </summary>
                 public int QueueSound(ResourceInfo resource, string filetype = "mp3", uint deviceidx = 0)
                 {
-                        var data = ResourceLoader.LoadResourceBytes(resource);
-
-                        return QueueSound(data, filetype, deviceidx);
+                        return QueueSound(ResourceLoader.LoadResourceBytes(resource), filetype, deviceidx);
                 }
 
                 /// <summary>
