@@ -69,7 +69,7 @@ namespace ELVIRO.Audio
         public static int BufferFrames { get; set; } = DefaultBufferFrames;
 
         /// <summary>Buffer size to request: <see cref="BufferFrames"/> or the environment
-        /// override, rounded up to a power of two between <see cref="MaxChannels"/> and 16384.</summary>
+        /// override, rounded up to a power of two between 256 and 16384.</summary>
         public static int EffectiveBufferFrames
         {
             get
@@ -82,8 +82,8 @@ namespace ELVIRO.Audio
                     requested = fromEnvironment;
                 }
 
-                requested = System.Math.Max(MaxChannels, System.Math.Min(16384, requested));
-                int frames = MaxChannels;
+                requested = System.Math.Max(256, System.Math.Min(16384, requested));
+                int frames = 256;
                 while (frames < requested)
                 {
                     frames *= 2;
