@@ -321,9 +321,9 @@ namespace ELVIRO
                 case InputBindingKind.GamepadButton:
                     return InputBinding.GamepadButton((SDL.SDL_GameControllerButton)d.Code, d.Player);
                 case InputBindingKind.GamepadAxisPositive:
-                    return InputBinding.GamepadAxisPositive((SDL.SDL_GameControllerAxis)d.Code, d.Player, d.Deadzone > 0f ? d.Deadzone : 0.5f);
+                    return InputBinding.GamepadAxisPositive((SDL.SDL_GameControllerAxis)d.Code, d.Player, d.Deadzone > 0f ? d.Deadzone : GamepadState.DefaultDeadzone);
                 case InputBindingKind.GamepadAxisNegative:
-                    return InputBinding.GamepadAxisNegative((SDL.SDL_GameControllerAxis)d.Code, d.Player, d.Deadzone > 0f ? d.Deadzone : 0.5f);
+                    return InputBinding.GamepadAxisNegative((SDL.SDL_GameControllerAxis)d.Code, d.Player, d.Deadzone > 0f ? d.Deadzone : GamepadState.DefaultDeadzone);
                 default:
                     return InputBinding.Key(SDL.SDL_Scancode.SDL_SCANCODE_UNKNOWN);
             }
