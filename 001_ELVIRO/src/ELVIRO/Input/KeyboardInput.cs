@@ -6,9 +6,9 @@ namespace ELVIRO
 {
     public static class KeyboardInput
     {
-        public static bool GetKey (SDL.SDL_Keycode _keycode)
+        public static bool GetKey (SDL.SDL_Keycode keycode)
         {
-            return IsDown (SDL.SDL_GetScancodeFromKey (_keycode));
+            return IsDown (SDL.SDL_GetScancodeFromKey (keycode));
         }
 
         public static bool IsDown (SDL.SDL_Scancode scancode)
