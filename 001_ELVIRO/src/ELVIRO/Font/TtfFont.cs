@@ -437,14 +437,14 @@ public class TtfFont : IDisposable
     {
         lock (ttfLock)
         {
-            bool tookOverTtf = false;
+            bool startedTtfHere = false;
 
             if (SDL_ttf.TTF_WasInit() == 0)
             {
                 if (SDL_ttf.TTF_Init() < 0)
                     throw new Exception($"Failed to initialize SDL_ttf: {SDL.SDL_GetError()}");
 
-                tookOverTtf = true;
+                startedTtfHere = true;
             }
 
             _font = open();
@@ -454,13 +454,13 @@ public class TtfFont : IDisposable
                 string error = SDL.SDL_GetError();
 
                 // Don't leave SDL_ttf running if this class started it.
-                if (tookOverTtf && instanceCount == 0)
+                if (startedTtfHere && instanceCount == 0)
                     SDL_ttf.TTF_Quit();
 
                 throw new Exception($"Failed to load font {what}: {error}");
             }
 
-            startedTtf |= tookOverTtf;
+            startedTtf |= startedTtfHere;
             instanceCount++;
 
             _counted = true;
