@@ -71,7 +71,7 @@ namespace ELVIRO.Net
             _state = NetClientState.Connecting;
             LastError = null;
 
-            new Thread(() => ConnectLoop(host, port))
+            new Thread(() => ConnectInBackground(host, port))
             {
                 IsBackground = true,
                 Name = "ELVIRO.Net client connect"
@@ -118,7 +118,7 @@ namespace ELVIRO.Net
             return _events.TryDequeue(out netEvent);
         }
 
-        private void ConnectLoop(string host, int port)
+        private void ConnectInBackground(string host, int port)
         {
             TcpClient client = new TcpClient();
 
