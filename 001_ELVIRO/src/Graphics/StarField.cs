@@ -79,43 +79,43 @@ namespace ELVIRO
                 switch (_type)
                 {
                     case STARFIELD_TYPE.TOP_DOWN:
-                        _starfield[i].Y = _starfield[i].Y + (float)_starfield[i].Z;
+                        _starfield[i].Y = _starfield[i].Y + _starfield[i].Z;
                         if (_starfield[i].Y > Renderer.Instance.DisplayHeight) _starfield[i].Y = 0;
                         break;
                     case STARFIELD_TYPE.BOTTOM_UP:
-                        _starfield[i].Y = _starfield[i].Y - (float)_starfield[i].Z;
+                        _starfield[i].Y = _starfield[i].Y - _starfield[i].Z;
                         if (_starfield[i].Y < 0) _starfield[i].Y = Renderer.Instance.DisplayHeight;
                         break;
                     case STARFIELD_TYPE.LEFT_RIGHT:
-                        _starfield[i].X = _starfield[i].X + (float)_starfield[i].Z;
+                        _starfield[i].X = _starfield[i].X + _starfield[i].Z;
                         if (_starfield[i].X > Renderer.Instance.DisplayWidth) _starfield[i].X = 0;
                         break;
                     case STARFIELD_TYPE.RIGHT_LEFT:
-                        _starfield[i].X = _starfield[i].X - (float)_starfield[i].Z;
+                        _starfield[i].X = _starfield[i].X - _starfield[i].Z;
                         if (_starfield[i].X < 0) _starfield[i].X = Renderer.Instance.DisplayWidth;
                         break;
                     case STARFIELD_TYPE.DIAG_DOWN_LEFT:
-                        _starfield[i].Y = _starfield[i].Y + (float)_starfield[i].Z;
+                        _starfield[i].Y = _starfield[i].Y + _starfield[i].Z;
                         if (_starfield[i].Y > Renderer.Instance.DisplayHeight) _starfield[i].Y = 0;
-                        _starfield[i].X = _starfield[i].X - (float)_starfield[i].Z;
+                        _starfield[i].X = _starfield[i].X - _starfield[i].Z;
                         if (_starfield[i].X < 0) _starfield[i].X = Renderer.Instance.DisplayWidth;
                         break;
                     case STARFIELD_TYPE.DIAG_DOWN_RIGHT:
-                        _starfield[i].Y = _starfield[i].Y + (float)_starfield[i].Z;
+                        _starfield[i].Y = _starfield[i].Y + _starfield[i].Z;
                         if (_starfield[i].Y > Renderer.Instance.DisplayHeight) _starfield[i].Y = 0;
-                        _starfield[i].X = _starfield[i].X + (float)_starfield[i].Z;
+                        _starfield[i].X = _starfield[i].X + _starfield[i].Z;
                         if (_starfield[i].X > Renderer.Instance.DisplayWidth) _starfield[i].X = 0;
                         break;
                     case STARFIELD_TYPE.DIAG_UP_LEFT:
-                        _starfield[i].Y = _starfield[i].Y - (float)_starfield[i].Z;
+                        _starfield[i].Y = _starfield[i].Y - _starfield[i].Z;
                         if (_starfield[i].Y < 0) _starfield[i].Y = Renderer.Instance.DisplayHeight;
-                        _starfield[i].X = _starfield[i].X - (float)_starfield[i].Z;
+                        _starfield[i].X = _starfield[i].X - _starfield[i].Z;
                         if (_starfield[i].X < 0) _starfield[i].X = Renderer.Instance.DisplayWidth;
                         break;
                     case STARFIELD_TYPE.DIAG_UP_RIGHT:
-                        _starfield[i].Y = _starfield[i].Y - (float)_starfield[i].Z;
+                        _starfield[i].Y = _starfield[i].Y - _starfield[i].Z;
                         if (_starfield[i].Y < 0) _starfield[i].Y = Renderer.Instance.DisplayHeight;
-                        _starfield[i].X = _starfield[i].X + (float)_starfield[i].Z;
+                        _starfield[i].X = _starfield[i].X + _starfield[i].Z;
                         if (_starfield[i].X > Renderer.Instance.DisplayWidth) _starfield[i].X = 0;
                         break;
                     case STARFIELD_TYPE.CENTER_OUT:
