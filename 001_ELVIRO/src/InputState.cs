@@ -27,9 +27,9 @@ namespace ELVIRO {
 
 		public void Update() {
 			// Last frame's reading becomes the previous table, and the source refills the other one.
-			byte[] released = _before;
+			byte[] spare = _before;
 			_before = _now;
-			_now = released;
+			_now = spare;
 			_source.GetKeys(_now);
 		}
 
