@@ -165,7 +165,7 @@ namespace ELVIRO.Graphics3D
             }
 
             int[] indices = mesh.Indices;
-            SDL.SDL_Color[] corners = mesh.TriangleColors;
+            SDL.SDL_Color[] triangleColors = mesh.TriangleColors;
             Vec3 sunDir = -_light;
             Vec3[] o = new Vec3[4];
             Vec2[] ou = new Vec2[4];
@@ -185,11 +185,11 @@ namespace ELVIRO.Graphics3D
                 float gain = Math.Max(0f, Vec3.Dot(n, sunDir));
                 float shade = Wireframe ? 1f : (Ambient + (1f - Ambient) * gain);
 
-                SDL.SDL_Color corner = corners != null ? corners[t]
+                SDL.SDL_Color baseColor = triangleColors != null ? triangleColors[t]
                     : new SDL.SDL_Color { r = 255, g = 255, b = 255, a = 255 };
-                float cr = corner.r * tint.r / 255f * shade;
-                float cg = corner.g * tint.g / 255f * shade;
-                float cb = corner.b * tint.b / 255f * shade;
+                float cr = baseColor.r * tint.r / 255f * shade;
+                float cg = baseColor.g * tint.g / 255f * shade;
+                float cb = baseColor.b * tint.b / 255f * shade;
 
                 Vec2 u0 = uvs != null ? uvs[t * 3] : new Vec2();
                 Vec2 u1 = uvs != null ? uvs[t * 3 + 1] : new Vec2();
