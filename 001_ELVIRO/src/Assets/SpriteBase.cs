@@ -103,13 +103,13 @@ namespace ELVIRO
             LoadFrame(imagePath);
         }
 
-        public SpriteBase(IntPtr renderer, ResourceInfo[] imagePath)
+        public SpriteBase(IntPtr renderer, ResourceInfo[] imagePaths)
         {
             _renderer = renderer;
             _animationManager = new AnimationManager();
             _imageLoader = new SdlImageLoader(renderer);
             _lastUpdateTime = SDL.SDL_GetTicks();
-            foreach (var path in imagePath) LoadFrame(path);
+            foreach (var path in imagePaths) LoadFrame(path);
         }
 
         public SpriteBase(IntPtr renderer, string[] imagePaths)
