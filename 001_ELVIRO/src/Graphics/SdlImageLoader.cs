@@ -51,8 +51,7 @@ namespace ELVIRO
             try
             {
                 using FileStream stream = File.OpenRead(imagePath);
-                StbImageSharp.ImageResult image = Decode(stream);
-                return CreateSdlSurface(image);
+                return CreateSdlSurface(Decode(stream));
             }
             catch (Exception ex)
             {
@@ -71,8 +70,7 @@ namespace ELVIRO
             {
                 return ResourceLoader.LoadResource(resource, stream =>
                 {
-                    StbImageSharp.ImageResult image = Decode(stream);
-                    return CreateSdlSurface(image);
+                    return CreateSdlSurface(Decode(stream));
                 });
             }
             catch (Exception ex)
