@@ -275,8 +275,7 @@ public class Renderer : Interfaces.IRenderer
     /// <param name="imagePath">The resource holding the image.</param>
     public void SetWindowIcon(ResourceInfo imagePath)
     {
-        var sdlImage = new SdlImageLoader(SDLRenderer);
-        using (var surface = sdlImage.LoadSurfaceFromImage(imagePath, SDLRenderer))
+        using (var surface = new SdlImageLoader(SDLRenderer).LoadSurfaceFromImage(imagePath, SDLRenderer))
         {
             SDL.SDL_SetWindowIcon(_hWindow, surface.Handle);
         }
