@@ -10,7 +10,7 @@ using SDL2;
 /// One of the machines' sentinels. It can see Wren from a distance. Once it sees her, it
 /// chases, and it gives up only after <see cref="LoseAfter"/> ticks pass without seeing her.
 ///
-/// A4.9.2: chasing uses real pathing, not point-chasing. <see cref="SentinelNav"/> works out a
+/// Chasing uses real pathing, not point-chasing. <see cref="SentinelNav"/> works out a
 /// route round the plant's blocks. A walker follows that route on foot and can climb ladders
 /// and drop off ledges. A drone flies the route.
 /// </summary>
@@ -94,7 +94,7 @@ public sealed class Sentinel : IWorldDrawable
 
     public float Damage => Kind == SentinelKind.Drone ? 10f : 15f;
 
-    // A4.10: walkers cross the whole plant, the drone floats above one place.
+    // Walkers cross the whole plant, the drone floats above one place.
     private float Speed => Kind switch { SentinelKind.Guard => 0.7f, SentinelKind.Hunter => 0.85f, _ => 0.7f };
     private float PatrolSpeed => 0.4f;
     private float ClimbSpeed => 0.7f;
@@ -142,7 +142,7 @@ public sealed class Sentinel : IWorldDrawable
             Look(room, wren);
         }
 
-        // A4.9.2: while it is chasing it holds a route round the plant, recomputed every so
+        // While it is chasing it holds a route round the plant, recomputed every so
         // often so it follows where they are now rather than where they were.
         if (Chasing && --_repath <= 0)
         {
@@ -424,7 +424,7 @@ public sealed class Sentinel : IWorldDrawable
 
         _x = Snap(move.HitX ? hit.X : _x + dx);
         _y = Snap(move.HitY ? hit.Y : _y + dy);
-        // A4.13: a machine's walker stands on a lift at its level just as she does.
+        // A machine's walker stands on a lift at its level just as she does.
         if (dy >= 0 && !move.HitY && room.LandOnLift(hit.X, _w, b.Bottom, hit.Bottom, out var top))
         {
             _y = top - _h;
@@ -482,7 +482,7 @@ public sealed class Sentinel : IWorldDrawable
         }
         else
         {
-            // bob about at home (A4.10: the drone doesn't patrol a whole level)
+            // bob about at home (the drone doesn't patrol a whole level)
             var t = _walked / 60.0 + _home.X;
             var homeX = _home.X + (float)Math.Sin(t * 0.7) * 16;
             var homeY = _home.Y + (float)Math.Sin(t * 1.4) * 4;

@@ -7,7 +7,7 @@ using ELVIRO;
 
 /// <summary>
 /// <para>
-/// A4.9.2: routes across the plant for the sentinels, found by a breadth-first search over
+/// Routes across the plant for the sentinels, found by a breadth-first search over
 /// the level's tiles. A walker's route goes up and down ladders and along floors, and in
 /// climb mode it can also drop off ledges. The drone's route goes round the blocking
 /// machinery instead of through it.
