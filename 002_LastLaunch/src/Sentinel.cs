@@ -405,8 +405,8 @@ public sealed class Sentinel : IWorldDrawable
         var dy = dir * ClimbSpeed;
         var bb = Bounds;
         var move = default(MoveHit);
-        var hit = room.Map.MoveAndCollide(bb, 0, (int)Math.Floor(_y + dy) - bb.Y, out move, true);
-        _y = Snap(move.HitY ? hit.Y : _y + dy);
+        var resolved = room.Map.MoveAndCollide(bb, 0, (int)Math.Floor(_y + dy) - bb.Y, out move, true);
+        _y = Snap(move.HitY ? resolved.Y : _y + dy);
         _walked += Math.Abs(dy);
         _onGround = false;
     }
@@ -415,17 +415,17 @@ public sealed class Sentinel : IWorldDrawable
     {
         var b = Bounds;
         var move = default(MoveHit);
-        var hit = room.Map.MoveAndCollide(
+        var resolved = room.Map.MoveAndCollide(
             b,
             (int)Math.Floor(_x + dx) - b.X,
             (int)Math.Floor(_y + dy) - b.Y,
             out move,
             false);
 
-        _x = Snap(move.HitX ? hit.X : _x + dx);
-        _y = Snap(move.HitY ? hit.Y : _y + dy);
+        _x = Snap(move.HitX ? resolved.X : _x + dx);
+        _y = Snap(move.HitY ? resolved.Y : _y + dy);
         // A machine's walker stands on a lift at its level just as she does.
-        if (dy >= 0 && !move.HitY && room.LandOnLift(hit.X, _w, b.Bottom, hit.Bottom, out var top))
+        if (dy >= 0 && !move.HitY && room.LandOnLift(resolved.X, _w, b.Bottom, resolved.Bottom, out var top))
         {
             _y = top - _h;
             move.HitY = true;
@@ -441,7 +441,7 @@ public sealed class Sentinel : IWorldDrawable
             _vy = 0;
         }
 
-        _walked += Math.Abs(hit.X - b.X);
+        _walked += Math.Abs(resolved.X - b.X);
         _onGround = room.IsGround(Bounds);
     }
 
@@ -505,15 +505,15 @@ public sealed class Sentinel : IWorldDrawable
     {
         var b = Bounds;
         var move = default(MoveHit);
-        var hit = room.Map.MoveAndCollide(
+        var resolved = room.Map.MoveAndCollide(
             b,
             (int)Math.Floor(_x + dx) - b.X,
             (int)Math.Floor(_y + dy) - b.Y,
             out move,
             true);
 
-        _x = Snap(move.HitX ? hit.X : _x + dx);
-        _y = Snap(move.HitY ? hit.Y : _y + dy);
+        _x = Snap(move.HitX ? resolved.X : _x + dx);
+        _y = Snap(move.HitY ? resolved.Y : _y + dy);
     }
 
     private static float Snap(float v)
@@ -594,13 +594,13 @@ public sealed class Sentinel : IWorldDrawable
                 // 4 stepping across plus 2 climbing, facing left a set of six to the right
                 var cw = size.Width / 12;
                 var rh = size.Height / 2;
-                var climbFrame = _climbing ? 4 + (int)(_walked / 4f) % 2 : (int)(_walked / PixelsPerWalkFrame) % 4;
+                var frame = _climbing ? 4 + (int)(_walked / 4f) % 2 : (int)(_walked / PixelsPerWalkFrame) % 4;
                 if (_dir < 0)
                 {
-                    climbFrame += 6;
+                    frame += 6;
                 }
 
-                src = new SDL.SDL_Rect { x = climbFrame * cw, y = chasing * rh, w = cw, h = rh };
+                src = new SDL.SDL_Rect { x = frame * cw, y = chasing * rh, w = cw, h = rh };
                 dst = new SDL.SDL_Rect { x = cx - cw / 2, y = b.Bottom - scrollY - rh, w = cw, h = rh };
             }
 

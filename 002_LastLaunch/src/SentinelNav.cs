@@ -107,13 +107,13 @@ public sealed class SentinelNav
 
         _search++;
         var queue = new Queue<int>();
-        var start0 = from.Y * _w + from.X;
+        var origin = from.Y * _w + from.X;
         var target = to.Y * _w + to.X;
-        _stamp[start0] = _search;
-        _cost[start0] = 0;
-        _cameFrom[start0] = -1;
-        queue.Enqueue(start0);
-        var best = start0;
+        _stamp[origin] = _search;
+        _cost[origin] = 0;
+        _cameFrom[origin] = -1;
+        queue.Enqueue(origin);
+        var best = origin;
         var bestDistance = Distance(from, to);
         var nodes = 0;
         var step = new List<(Point P, int Gain)>(6);
