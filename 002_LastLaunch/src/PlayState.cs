@@ -218,7 +218,7 @@ public sealed class PlayState : BaseState
     {
         if (Controls.Back)
         {
-            RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.ExitedNormally, (Enum)Screen.Title, new object[] { "Title" }));
+            RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.ExitedNormally, Screen.Title, new object[] { "Title" }));
             return;
         }
 
@@ -264,21 +264,21 @@ public sealed class PlayState : BaseState
                 {
                     _progress.Level = _room.Next;
                     _progress.Checkpoint = null;
-                    RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.ExitedNormally, (Enum)Screen.Play, new object[] { "Play" }));
+                    RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.ExitedNormally, Screen.Play, new object[] { "Play" }));
                 }
                 else
                 {
                     _progress.Completed = true;
                     _progress.Checkpoint = null;
                     _progress.Save();
-                    RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.ExitedNormally, (Enum)Screen.Title, new object[] { "Title" }));
+                    RaiseStateEvent(this, new StateEventArgs(StateStatusCodes.ExitedNormally, Screen.Title, new object[] { "Title" }));
                 }
             }
             return;
         }
 
         if (Controls.ToggleCoop) _coop = !_coop;
-        if (!_coop && Controls.Swap) _active = _active == _wren ? (Character)_hollis : _wren;
+        if (!_coop && Controls.Swap) _active = _active == _wren ? _hollis : _wren;
 
         var wrenInput = _coop ? Controls.P1 : _active == _wren ? Controls.Solo : null;
         var hollisInput = _coop ? Controls.P2 : _active == _hollis ? Controls.Solo : null;
@@ -442,12 +442,12 @@ public sealed class PlayState : BaseState
 
         Fonts.Small("SCORE " + _progress.Score.ToString("N0", CultureInfo.InvariantCulture), 6, barTextY, Palette.Amber);
         // How often each has been put back, hers first.
-        string respawns = "H " + _progress.HollisRespawns;
+        string hollisRespawns = "H " + _progress.HollisRespawns;
         string wrenRespawns = "W " + _progress.WrenRespawns;
-        int hollisRight = W - 14 - Fonts.SmallWidth(respawns);
+        int hollisRight = W - 14 - Fonts.SmallWidth(hollisRespawns);
         int wrenRight = hollisRight - 8 - Fonts.SmallWidth(wrenRespawns);
         Fonts.Small(wrenRespawns, wrenRight, barTextY, Palette.Wren);
-        Fonts.Small(respawns, hollisRight, barTextY, Palette.Hollis);
+        Fonts.Small(hollisRespawns, hollisRight, barTextY, Palette.Hollis);
 
         const int slotSize = 12;
         const int slotPitch = 14;
@@ -769,7 +769,7 @@ public sealed class PlayState : BaseState
             }
 
             bool undone = false;
-            var sidewayss = new int[riders.Count];
+            var sideways = new int[riders.Count];
             for (int i = 0; i < riders.Count; i++)
             {
                 var r = riders[i];
@@ -781,7 +781,7 @@ public sealed class PlayState : BaseState
                 var look = new Rectangle(over, framed.Y, r.Width, r.Height);
                 var head = new Rectangle(over, r.Y, r.Width, r.Height);
                 if (over != r.X && !_room.Map.IsSolid(look) && !_room.Map.IsSolid(head))
-                    sidewayss[i] = over - r.X;
+                    sideways[i] = over - r.X;
                 else
                     undone = true;
             }
@@ -790,7 +790,7 @@ public sealed class PlayState : BaseState
             for (int i = 0; i < riders.Count; i++)
             {
                 var c = riders[i];
-                c.Carry(sidewayss[i], lift.TopPixel - c.Height - c.Y, _room);
+                c.Carry(sideways[i], lift.TopPixel - c.Height - c.Y, _room);
             }
 
             // The same for the crawlers.
