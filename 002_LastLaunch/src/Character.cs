@@ -644,8 +644,8 @@ public sealed class Character
             : CharacterSprite.Shoot;
         else if (pose && Crouching) frame = CharacterSprite.Crouch;
         else if (!OnGround) frame = VY < 0f ? CharacterSprite.Jump : CharacterSprite.Fall;
-        else if (System.Math.Abs(VX) > 0.2f) frame = 1 + ((int)(_runDistance / PixelsPerRunFrame) % 8);
-        else { frame = 0; _runDistance = 0f; _lastStep = -1; }
+        else if (System.Math.Abs(VX) > 0.2f) frame = CharacterSprite.RunRight + ((int)(_runDistance / PixelsPerRunFrame) % CharacterSprite.RunFrames);
+        else { frame = CharacterSprite.StandRight; _runDistance = 0f; _lastStep = -1; }
         return Facing >= 0 ? frame : frame + Sprite.LeftOffset;
     }
 

@@ -16,8 +16,8 @@ namespace LastLaunch;
 /// </summary>
 public sealed class PlayState : BaseState
 {
-    private const int W = 384;
-    private const int H = 216;
+    private const int W = LastLaunchGame.PlayfieldWidth;
+    private const int H = LastLaunchGame.PlayfieldHeight;
     private const int RoomBannerTicks = 120;
     private const int ClearedTicks = 240;
     /// <summary>How far the camera leads a character who is falling fast.</summary>
@@ -115,7 +115,7 @@ public sealed class PlayState : BaseState
             _hollis.Battery = Math.Clamp(battery, 0f, 100f);
         if (float.TryParse(Environment.GetEnvironmentVariable("LASTLAUNCH_WREN_HEALTH"),
             NumberStyles.Float, CultureInfo.InvariantCulture, out float health))
-            _wren.Health = Math.Clamp(health, 1f, 100f);   // a test run can start her hurt
+            _wren.Health = Math.Clamp(health, 1f, Character.MaxHealth);   // a test run can start her hurt
         _active = _wren;
         Music.PlayTheme(0.36f);
         _quakes = Quakes.For(_room, _room.QuakeSetting);
@@ -428,7 +428,7 @@ public sealed class PlayState : BaseState
 
         Fonts.Small("HP", wrenBar - 15, barTextY, Palette.Grey);
         Palette.Outline(wrenBar - 1, barFill - 1, 40 + 2, 7, Palette.Grey);
-        int wrenFill = (int)Math.Ceiling(40f * Math.Clamp(_wren.Health, 0f, 100f) / 100f);
+        int wrenFill = (int)Math.Ceiling(40f * Math.Clamp(_wren.Health, 0f, Character.MaxHealth) / Character.MaxHealth);
         // Red below a quarter of her health, flashing below a tenth.
         bool hurt = _wren.Health < 10f && _tick / 15 % 2 == 0;
         var wrenColor = _wren.Health < 25f ? (hurt ? Palette.ChargeDead : Palette.Red) : Palette.Wren;
@@ -572,7 +572,7 @@ public sealed class PlayState : BaseState
     /// </summary>
     private void RespawnWren()
     {
-        _wren.Health = 100f;
+        _wren.Health = Character.MaxHealth;
         _wren.Respawn(_respawnFeet[0]);
         _safeFeet[0] = _respawnFeet[0];
         _progress.WrenRespawns++;
@@ -657,7 +657,7 @@ public sealed class PlayState : BaseState
             Console.WriteLine($"The save is at {cp.SavePoint}, which {_room.Name} no longer has; starting the level afresh.");
             return false;
         }
-        _wren.Health = Math.Clamp(cp.WrenHealth, 1f, 100f);
+        _wren.Health = Math.Clamp(cp.WrenHealth, 1f, Character.MaxHealth);
         _hollis.Battery = Math.Clamp(cp.HollisBattery, 0f, 100f);
 
         var items = new List<(ItemKind, string)>();
@@ -762,7 +762,7 @@ public sealed class PlayState : BaseState
             foreach (var c in new Character[] { _wren, _hollis })
             {
                 var r = c.Bounds;
-                bool over = r.Right > lift.Left && r.Left < lift.Left + 24;
+                bool over = r.Right > lift.Left && r.Left < lift.Left + Lift.Width;
                 bool onTop = r.Bottom == before;
                 bool fallen = dy < 0 && r.Bottom > lift.TopPixel && r.Bottom < before && c.VY >= 0f;
                 if (over && !c.Climbing && (onTop || fallen)) riders.Add(c);
@@ -777,7 +777,7 @@ public sealed class PlayState : BaseState
                 if (!_room.Map.IsSolid(framed)) continue;
                 // Sideways onto it: they are moved over the top so that they stay clear
                 // of the wall. If there is no room there, the move is put back instead.
-                int over = Math.Clamp(r.X, lift.Left, lift.Left + 24 - r.Width);
+                int over = Math.Clamp(r.X, lift.Left, lift.Left + Lift.Width - r.Width);
                 var look = new Rectangle(over, framed.Y, r.Width, r.Height);
                 var head = new Rectangle(over, r.Y, r.Width, r.Height);
                 if (over != r.X && !_room.Map.IsSolid(look) && !_room.Map.IsSolid(head))
@@ -797,7 +797,7 @@ public sealed class PlayState : BaseState
             foreach (var c in _room.Crawlers)
             {
                 var r = c.Bounds;
-                bool over = r.Right > lift.Left && r.Left < lift.Left + 24;
+                bool over = r.Right > lift.Left && r.Left < lift.Left + Lift.Width;
                 bool onTop = r.Bottom == before;
                 bool fallen = dy < 0 && r.Bottom > lift.TopPixel && r.Bottom < before;
                 if (!over || !onTop && !fallen) continue;

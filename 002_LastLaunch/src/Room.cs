@@ -67,7 +67,7 @@ public sealed class Room
   {
     MarkerSettings.CheckAll(data, path);
     Name = data.Name;
-    Map = data.CreateMap(LastLaunchGame.SdlRenderer, null, 384, 216, GameAssets.Resource(GameAssets.Resolve(path, data.TileSheet)));
+    Map = data.CreateMap(LastLaunchGame.SdlRenderer, null, LastLaunchGame.PlayfieldWidth, LastLaunchGame.PlayfieldHeight, GameAssets.Resource(GameAssets.Resolve(path, data.TileSheet)));
     int tw = data.TileWidth, th = data.TileHeight;
 
     /// The room's own hidden layer, written by the doors and holding the ladder tops. Hidden, it still collides.
