@@ -716,8 +716,7 @@ public sealed class CharacterSprite
             System.Console.WriteLine($"Sprite {file} is not embedded (see tools/draw_*.py); using a placeholder box.");
             return null;
         }
-                var (crateTexture, crateSize) = new SdlImageLoader(LastLaunchGame.SdlRenderer).LoadImage(GameAssets.Resource(file));
-        nint texture = crateTexture; Size size = crateSize;
+        var (texture, size) = new SdlImageLoader(LastLaunchGame.SdlRenderer).LoadImage(GameAssets.Resource(file));
         if (texture == System.IntPtr.Zero || size.Height <= 0 || size.Width % size.Height != 0)
         {
             System.Console.WriteLine($"Sprite {file} could not be loaded or is not a strip of square cells; using a placeholder box.");
