@@ -257,7 +257,7 @@ public static class Bindings
     /// <summary>First gamepad button or stick direction pressed this frame, on the tab's controller (any if negative).</summary>
     public static ELVIRO.InputBinding? PressedPadInput(int pad)
     {
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < ELVIRO.Gamepad.SlotCount; i++)
         {
             if (pad >= 0 && i != pad) continue;
             ELVIRO.GamepadState state = ELVIRO.Gamepad.GetState(i);

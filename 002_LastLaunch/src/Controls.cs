@@ -205,7 +205,7 @@ namespace LastLaunch
                     Bindings.ResetTab(_tab);
                     Say("DEFAULTS RESTORED FOR " + Bindings.TabName(_tab));
                 }
-                else if (_col >= 2 && Gamepad.ConnectedCount == 0)
+                else if (_col >= Bindings.SlotsPerKind && Gamepad.ConnectedCount == 0)
                     // No controller to press a button on: say so rather than
                     // arming a five-second listen nothing can answer.
                     Say("NO CTRLR CONNECTED");
@@ -213,7 +213,7 @@ namespace LastLaunch
                     _listen = ListenTicks;      // Next frame's keypress or button is captured.
             }
             else if (MenuInput.Clear && !OnResetLine)
-                Bindings.Set(_rows[_row], _col >= 2, _col % 2, null);   // X clears the cell.
+                Bindings.Set(_rows[_row], _col >= Bindings.SlotsPerKind, _col % Bindings.SlotsPerKind, null);   // X clears the cell.
         }
 
         private void Move(int dRow, int dCol)
@@ -225,7 +225,7 @@ namespace LastLaunch
 
         private void Listen()
         {
-            bool pad = _col >= 2;
+            bool pad = _col >= Bindings.SlotsPerKind;
             var got = pad ? Bindings.PressedPadInput(Bindings.PadFor(_tab)) : Bindings.PressedKey();
             // Esc cancels rather than being capturable; running out of time cancels too.
             if (!Input.Pressed(SDL_Scancode.SDL_SCANCODE_ESCAPE) && --_listen != 0)
@@ -241,7 +241,7 @@ namespace LastLaunch
 
             _listen = 0;
             var row = _rows[_row];
-            var other = Bindings.Set(row, pad, _col % 2, got.Value);
+            var other = Bindings.Set(row, pad, _col % Bindings.SlotsPerKind, got.Value);
             string name = Bindings.NameOf(got.Value);
             Say(other == null ? name + " SET FOR " + row.Label.ToUpperInvariant() : name + " SWAPPED WITH " + other);
             Sfx.Play("menuselect");
@@ -281,7 +281,6 @@ namespace LastLaunch
             // Connection state of the controller(s) this tab uses, as a light by the header.
             DrawPadStatus(36);
 
-            const int rowH = RowH;
             int head = 49;
             Fonts.Small("ACTION", LabelX, head, Dim, false);
             Fonts.Small("KB", (CellCenters[0] + CellCenters[1]) / 2, head, Dim, true);
@@ -291,14 +290,14 @@ namespace LastLaunch
 
             for (int row = 0; row <= _rows.Count; row++)
             {
-                int y = RowsTop + row * rowH;
+                int y = RowsTop + row * RowH;
                 bool selected = row == _row;
 
                 Blend(true);
                 if (selected)
-                    Palette.Fill(18, y - 1, PanelW - 18 * 2, rowH, SelectedRow);
+                    Palette.Fill(18, y - 1, PanelW - 18 * 2, RowH, SelectedRow);
                 else if (row % 2 == 1)
-                    Palette.Fill(18, y - 1, PanelW - 18 * 2, rowH, Stripe);
+                    Palette.Fill(18, y - 1, PanelW - 18 * 2, RowH, Stripe);
                 Blend(false);
 
                 if (row == _rows.Count)
@@ -312,11 +311,11 @@ namespace LastLaunch
 
                 for (int c = 0; c < 4; c++)
                 {
-                    bool gamepad = c >= 2;
-                    var input = Bindings.Get(binding, gamepad, c % 2);
+                    bool gamepad = c >= Bindings.SlotsPerKind;
+                    var input = Bindings.Get(binding, gamepad, c % Bindings.SlotsPerKind);
                     int center = CellCenters[c];
                     if (selected && c == _col)
-                        Palette.Outline(center - CellW / 2, y - 1, CellW, rowH, Palette.Amber);
+                        Palette.Outline(center - CellW / 2, y - 1, CellW, RowH, Palette.Amber);
                     int textY = y - 1 + 1;
                     // Listening prompt inside the selected cell only.
                     if (selected && c == _col && _listen > 0)
@@ -336,7 +335,7 @@ namespace LastLaunch
             Palette.Fill(18, foot - 3, PanelW - 18 * 2, 1, Rule);
             if (_listen > 0)
             {
-                string prompt = (_col >= 2
+                string prompt = (_col >= Bindings.SlotsPerKind
                     ? _tab == BindingTab.General ? "PRESS A BUTTON ON ANY CTRLR"
                       : "PRESS A BUTTON ON CTRLR " + (Bindings.PadFor(_tab) + 1)
                     : "PRESS A KEY") + " FOR " + _rows[_row].Label.ToUpperInvariant() + "   (ESC CANCELS)";
