@@ -644,8 +644,8 @@ public sealed class Character
             : CharacterSprite.Shoot;
         else if (pose && Crouching) frame = CharacterSprite.Crouch;
         else if (!OnGround) frame = VY < 0f ? CharacterSprite.Jump : CharacterSprite.Fall;
-        else if (System.Math.Abs(VX) > 0.2f) frame = 1 + ((int)(_runDistance / PixelsPerRunFrame) % 8);
-        else { frame = 0; _runDistance = 0f; _lastStep = -1; }
+        else if (System.Math.Abs(VX) > 0.2f) frame = CharacterSprite.RunRight + ((int)(_runDistance / PixelsPerRunFrame) % CharacterSprite.RunFrames);
+        else { frame = CharacterSprite.StandRight; _runDistance = 0f; _lastStep = -1; }
         return Facing >= 0 ? frame : frame + Sprite.LeftOffset;
     }
 
@@ -716,8 +716,7 @@ public sealed class CharacterSprite
             System.Console.WriteLine($"Sprite {file} is not embedded (see tools/draw_*.py); using a placeholder box.");
             return null;
         }
-                var (crateTexture, crateSize) = new SdlImageLoader(LastLaunchGame.SdlRenderer).LoadImage(GameAssets.Resource(file));
-        nint texture = crateTexture; Size size = crateSize;
+        var (texture, size) = new SdlImageLoader(LastLaunchGame.SdlRenderer).LoadImage(GameAssets.Resource(file));
         if (texture == System.IntPtr.Zero || size.Height <= 0 || size.Width % size.Height != 0)
         {
             System.Console.WriteLine($"Sprite {file} could not be loaded or is not a strip of square cells; using a placeholder box.");

@@ -7,7 +7,7 @@ using ELVIRO;
 
 /// <summary>
 /// <para>
-/// A4.9.2: routes across the plant for the sentinels, found by a breadth-first search over
+/// Routes across the plant for the sentinels, found by a breadth-first search over
 /// the level's tiles. A walker's route goes up and down ladders and along floors, and in
 /// climb mode it can also drop off ledges. The drone's route goes round the blocking
 /// machinery instead of through it.
@@ -107,13 +107,13 @@ public sealed class SentinelNav
 
         _search++;
         var queue = new Queue<int>();
-        var start0 = from.Y * _w + from.X;
+        var origin = from.Y * _w + from.X;
         var target = to.Y * _w + to.X;
-        _stamp[start0] = _search;
-        _cost[start0] = 0;
-        _cameFrom[start0] = -1;
-        queue.Enqueue(start0);
-        var best = start0;
+        _stamp[origin] = _search;
+        _cost[origin] = 0;
+        _cameFrom[origin] = -1;
+        queue.Enqueue(origin);
+        var best = origin;
         var bestDistance = Distance(from, to);
         var nodes = 0;
         var step = new List<(Point P, int Gain)>(6);
