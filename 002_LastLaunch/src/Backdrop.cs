@@ -37,13 +37,13 @@ public sealed class Backdrop
     public static Backdrop Load(string path, int roomWidth, int roomHeight)
     {
         ELVIRO.TileMapData data = ELVIRO.TileMapData.Parse(GameAssets.ReadText(path), path);
-        Backdrop backdrop = new(data.CreateMap(LastLaunchGame.SdlRenderer, null, 384, 216, GameAssets.Resource(GameAssets.Resolve(path, data.TileSheet))),
+        Backdrop backdrop = new(data.CreateMap(LastLaunchGame.SdlRenderer, null, LastLaunchGame.PlayfieldWidth, LastLaunchGame.PlayfieldHeight, GameAssets.Resource(GameAssets.Resolve(path, data.TileSheet))),
                                 ReadFactor(data, "parallaxX"), ReadFactor(data, "parallaxY"),
                                 data.MapWidth * data.TileWidth, data.MapHeight * data.TileHeight);
 
         // The backdrop must cover the view (384 x 216) plus its factor's share of the room's scroll range.
-        int needWidth = (int)Math.Ceiling(384f + Math.Max(0, roomWidth - 384) * backdrop.FactorX);
-        int needHeight = (int)Math.Ceiling(216f + Math.Max(0, roomHeight - 216) * backdrop.FactorY);
+        int needWidth = (int)Math.Ceiling(LastLaunchGame.PlayfieldWidth + Math.Max(0, roomWidth - LastLaunchGame.PlayfieldWidth) * backdrop.FactorX);
+        int needHeight = (int)Math.Ceiling(LastLaunchGame.PlayfieldHeight + Math.Max(0, roomHeight - LastLaunchGame.PlayfieldHeight) * backdrop.FactorY);
         int mapWidth = data.MapWidth * data.TileWidth, mapHeight = data.MapHeight * data.TileHeight;
         if (mapWidth < needWidth || mapHeight < needHeight)
             Console.WriteLine($"Backdrop {Path.GetFileName(path)} is {mapWidth} x {mapHeight} px; this room needs {needWidth} x {needHeight} px "
@@ -78,7 +78,7 @@ public sealed class Backdrop
     /// <summary>Draw to fill the viewport. The room is scrolled first; the backdrop then follows at <see cref="FactorX"/>/<see cref="FactorY"/> of it.</summary>
     public void Draw(int scrollX, int scrollY, int roomWidth, int roomHeight, int marginX = 0, int marginY = 0)
     {
-        int viewWidth = 384, viewHeight = 216;
+        int viewWidth = LastLaunchGame.PlayfieldWidth, viewHeight = LastLaunchGame.PlayfieldHeight;
         int x = Place(scrollX, roomWidth, viewWidth, FactorX, marginX, _pixelWidth, Map.MinScrollX);
         int y = Place(scrollY, roomHeight, viewHeight, FactorY, marginY, _pixelHeight, Map.MinScrollY);
         Map.SetLocation(x, y);

@@ -58,9 +58,9 @@ public sealed class FarImage
         }
         // Cropped to the middle 16:9 (384x216) of the picture.
         int wide = size.Width, high = size.Height;
-        var source = wide * 216 > high * 384
-            ? new SDL.SDL_Rect { x = (wide - high * 384 / 216) / 2, y = 0, w = high * 384 / 216, h = high }
-            : new SDL.SDL_Rect { x = 0, y = (high - wide * 216 / 384) / 2, w = wide, h = wide * 216 / 384 };
+        var source = wide * LastLaunchGame.PlayfieldHeight > high * LastLaunchGame.PlayfieldWidth
+            ? new SDL.SDL_Rect { x = (wide - high * LastLaunchGame.PlayfieldWidth / LastLaunchGame.PlayfieldHeight) / 2, y = 0, w = high * LastLaunchGame.PlayfieldWidth / LastLaunchGame.PlayfieldHeight, h = high }
+            : new SDL.SDL_Rect { x = 0, y = (high - wide * LastLaunchGame.PlayfieldHeight / LastLaunchGame.PlayfieldWidth) / 2, w = wide, h = wide * LastLaunchGame.PlayfieldHeight / LastLaunchGame.PlayfieldWidth };
         return new FarImage(texture, source);
     }
 
@@ -72,14 +72,14 @@ public sealed class FarImage
     /// </summary>
     public void Draw(int scrollX, int scrollY, int roomWidth, int roomHeight, float parallax, int marginX = 0, int marginY = 0)
     {
-        float ranX = Math.Max(0, roomWidth - 384), ranY = Math.Max(0, roomHeight - 216);
+        float ranX = Math.Max(0, roomWidth - LastLaunchGame.PlayfieldWidth), ranY = Math.Max(0, roomHeight - LastLaunchGame.PlayfieldHeight);
         float zoom = Math.Max(0, parallax);
         if (ranX > 0) zoom = Math.Min(zoom, 192 / ranX);
         if (ranY > 0) zoom = Math.Min(zoom, 108 / ranY);
-        float scale = 1 + Math.Max(ranX * zoom / 384, ranY * zoom / 216);
-        float viewW = 384 * scale, viewH = 216 * scale;
+        float scale = 1 + Math.Max(ranX * zoom / LastLaunchGame.PlayfieldWidth, ranY * zoom / LastLaunchGame.PlayfieldHeight);
+        float viewW = LastLaunchGame.PlayfieldWidth * scale, viewH = LastLaunchGame.PlayfieldHeight * scale;
         // The view's own lead over the screen's, centred on both axes.
-        float leadX = viewW - 384 - ranX * zoom, leadY = viewH - 216 - ranY * zoom;
+        float leadX = viewW - LastLaunchGame.PlayfieldWidth - ranX * zoom, leadY = viewH - LastLaunchGame.PlayfieldHeight - ranY * zoom;
         // The camera, held inside the room.
         float camX = Math.Clamp(scrollX, 0, ranX), camY = Math.Clamp(scrollY, 0, ranY);
         float originX = -(leadX / 2 + camX * zoom) + (camX - scrollX);

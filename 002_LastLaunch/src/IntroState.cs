@@ -22,7 +22,7 @@ public sealed class IntroScene
 // The pre-game cutscene: the whole 384x216 surface, no world behind it, told in pictures and narration. Confirm fills a line in at once, or moves on once it is shown; Back leaves the story for play.
 public sealed class IntroState : BaseState
 {
-    private const int W = 384, H = 216;
+    private const int W = LastLaunchGame.PlayfieldWidth, H = LastLaunchGame.PlayfieldHeight;
 
     // Each painting eases in over its first second, holds while its line is typed and read, and eases away over three quarters of a second.
     public const int FadeInTicks = 60;

@@ -21,7 +21,7 @@ namespace LastLaunch
         public const int FadeOutTicks = 60;
         public const int AfterTicks = 15;
 
-        private const int W = 384, H = 216;
+        private const int W = LastLaunchGame.PlayfieldWidth, H = LastLaunchGame.PlayfieldHeight;
 
         /// <summary>The tick the logo starts fading out; a key pressed before it jumps ahead.</summary>
         private const int FadeOutStart = BlackTicks + FadeInTicks + HoldTicks;

@@ -35,14 +35,14 @@ namespace LastLaunch
 
             // The whole image, centred and cropped to 384:216.
             int w = size.Width, h = size.Height;
-            if (w * 216 > h * 384)
+            if (w * LastLaunchGame.PlayfieldHeight > h * LastLaunchGame.PlayfieldWidth)
             {
-                int cw = h * 384 / 216;
+                int cw = h * LastLaunchGame.PlayfieldWidth / LastLaunchGame.PlayfieldHeight;
                 source = new SDL.SDL_Rect { x = (w - cw) / 2, y = 0, w = cw, h = h };
             }
             else
             {
-                int ch = w * 216 / 384;
+                int ch = w * LastLaunchGame.PlayfieldHeight / LastLaunchGame.PlayfieldWidth;
                 source = new SDL.SDL_Rect { x = 0, y = (h - ch) / 2, w = w, h = ch };
             }
             return texture;

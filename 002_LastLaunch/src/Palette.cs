@@ -65,7 +65,7 @@ namespace LastLaunch
         /// <summary>Dims the whole screen (a pause panel over the frozen game).</summary>
         public static void Dim(byte alpha)
         {
-            FillTranslucent(0, 0, 384, 216, SDLColors.FromRgb(0, 0, 0, alpha));
+            FillTranslucent(0, 0, LastLaunchGame.PlayfieldWidth, LastLaunchGame.PlayfieldHeight, SDLColors.FromRgb(0, 0, 0, alpha));
         }
     }
 }

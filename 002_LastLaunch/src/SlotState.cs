@@ -8,8 +8,8 @@ using SDL2;
 /// <summary>The save-slot picker: New Game lets you choose where the run saves; Continue picks one of the runs.</summary>
 public sealed class SlotState : BaseState
 {
-    private const int W = 384;
-    private const int H = 216;
+    private const int W = LastLaunchGame.PlayfieldWidth;
+    private const int H = LastLaunchGame.PlayfieldHeight;
     private const int BoxW = 270;
     private const int BoxH = 44;
     private const int BoxStep = 49;

@@ -11,7 +11,7 @@ namespace LastLaunch
     /// </summary>
     public sealed class TitleState : BaseState
     {
-        const int W = 384, H = 216, FadeInTicks = 50, MenuY = 140, MenuStep = 15;
+        const int W = LastLaunchGame.PlayfieldWidth, H = LastLaunchGame.PlayfieldHeight, FadeInTicks = 50, MenuY = 140, MenuStep = 15;
         static readonly SDL.SDL_Color Plate = SDLColors.FromRgb(8, 10, 16, 170);
         static readonly SDL.SDL_Color Disabled = SDLColors.FromRgb(78, 82, 94);
         static readonly string[] Items = { "CONTINUE", "NEW GAME", "CONTROLS", "QUIT" };
