@@ -39,7 +39,7 @@ public sealed class LastLaunchGame : GameBase
     ClearColor = Palette.Black;
     Fonts.Load(SdlRenderer);
     Sfx.Load();
-    SetLogicFPS(60);
+    SetLogicFPS(GameTime.TicksPerSecond);
     SetRenderFPS(60);
 
     RegisterState(Screen.Title, typeof(TitleState));

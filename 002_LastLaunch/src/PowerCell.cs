@@ -36,8 +36,8 @@ namespace LastLaunch
 
         private PowerCell(PointF top, float vx)
         {
-            _body = new LooseBody(top.X - 4f, top.Y, 8, BoxH, vx, 0.5f);
-            Life = 30 * 60;   // 30 s
+            _body = new LooseBody(top.X - 4f, top.Y, BoxW, BoxH, vx, 0.5f);
+            Life = 30 * GameTime.TicksPerSecond;   // 30 s
         }
 
         /// <summary>A cell knocked loose: it keeps flying the way it was knocked,

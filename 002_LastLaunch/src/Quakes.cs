@@ -52,8 +52,8 @@ namespace LastLaunch
         private Quakes(Room room, int minSeconds, int maxSeconds)
         {
             _room = room;
-            _minTicks = minSeconds * 60;
-            _maxTicks = Math.Max(minSeconds, maxSeconds) * 60;
+            _minTicks = minSeconds * GameTime.TicksPerSecond;
+            _maxTicks = Math.Max(minSeconds, maxSeconds) * GameTime.TicksPerSecond;
             _timer = _random.Next(_minTicks, _maxTicks + 1);
         }
 
