@@ -128,10 +128,10 @@ public static class Sfx
     /// <summary>Play an effect, scaled by the given volume.</summary>
     public static void Play(string name, float volume)
     {
-        (string? target, float retune) = Resolve(name);
+        (string? target, float volumeScale) = Resolve(name);
         if (target != null)
         {
-            Pool.Play(target, volume * retune);
+            Pool.Play(target, volume * volumeScale);
         }
     }
 
@@ -139,8 +139,8 @@ public static class Sfx
     /// says. Returns whether it sounded at all.</summary>
     public static bool PlayAt(string name, PointF where)
     {
-        (string? target, float standIn) = Resolve(name);
-        float volume = VolumeAt(where) * standIn;
+        (string? target, float volumeScale) = Resolve(name);
+        float volume = VolumeAt(where) * volumeScale;
         if (target == null || volume <= 0.01f)
         {
             return false;
@@ -164,11 +164,11 @@ public static class Sfx
         foreach (var p in _listeners)
         {
             float dx = where.X - p.X;
-            float dy = (where.Y - p.Y) * 2.0f;
+            float dy = (where.Y - p.Y) * VerticalWeight;
             nearest = Math.Min(nearest, (float)Math.Sqrt((dx * dx) + (dy * dy)));
         }
 
-        float distance = Math.Clamp((nearest - 48f) / (320f - 48f), 0f, 1f);
+        float distance = Math.Clamp((nearest - FullVolumeWithin) / (HearingRange - FullVolumeWithin), 0f, 1f);
         return (1f - distance) * (1f - distance);
     }
 
