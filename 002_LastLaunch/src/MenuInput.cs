@@ -47,7 +47,7 @@ namespace LastLaunch
 
         private static bool Pad(SDL.SDL_GameControllerButton button)
         {
-            for (int n = 0; n < 4; n++)
+            for (int n = 0; n < Gamepad.SlotCount; n++)
             {
                 var pad = Gamepad.GetState(n);
                 if (pad.Connected && pad.Pressed(button)) return true;
@@ -59,10 +59,10 @@ namespace LastLaunch
         /// triggered like the keys.</summary>
         private static bool Stick(SDL.SDL_GameControllerAxis axis, bool positive)
         {
-            for (int n = 0; n < 4; n++)
+            for (int n = 0; n < Gamepad.SlotCount; n++)
             {
                 var pad = Gamepad.GetState(n);
-                if (pad.Connected && pad.AxisPressed(axis, positive, 0.5f)) return true;
+                if (pad.Connected && pad.AxisPressed(axis, positive, GamepadState.DefaultDeadzone)) return true;
             }
             return false;
         }
