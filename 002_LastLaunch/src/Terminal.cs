@@ -101,7 +101,7 @@ namespace LastLaunch
                 return;
             }
             Palette.Fill(x - 6, y - 16, 12, 16, Outline);
-            Palette.Fill(x - 5, y - 15, ReachX, 15, Body);
+            Palette.Fill(x - 5, y - 15, 10, 15, Body);
             Palette.Fill(x - 4, y - 14, 8, 6, screen == 3 ? Palette.Red : ScreenBack);
             if (screen == 0 || screen == 1)     //arrow pointing right or left
             {

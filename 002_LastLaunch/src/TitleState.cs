@@ -26,7 +26,7 @@ namespace LastLaunch
 
         public TitleState(object sender, object[] args) : base(sender, args)
         {
-            Music.PlayTheme(.8f);
+            Music.PlayTheme(Music.TitleLevel);
             _anySave = SaveSlots.Any();
             _selected = _anySave ? ContinueItem : NewGameItem;
             var back = args is { Length: > 0 } ? args[0] as string : null;
@@ -87,7 +87,7 @@ namespace LastLaunch
             else
             {
                 Palette.Fill(0, 0, W, H, Palette.VaultBack);
-                Fonts.Big("LAST LAUNCH", W / 2, FadeInTicks, Palette.Amber, centered: true);
+                Fonts.Big("LAST LAUNCH", W / 2, 50, Palette.Amber, centered: true);
             }
         }
 
