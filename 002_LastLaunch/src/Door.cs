@@ -273,9 +273,9 @@ internal sealed class DoorArt
         for (int y = bottom; y > top; y -= h)
         {
             // Only the part below the top is drawn.
-            int left = y - h;
-            int visible = Math.Max(0, top - left);
-            Blit(texture, 0, visible, w, h - visible, x, left + visible);
+            int copyTop = y - h;
+            int cut = Math.Max(0, top - copyTop);
+            Blit(texture, 0, cut, w, h - cut, x, copyTop + cut);
         }
     }
 

@@ -69,11 +69,11 @@ public static class GameAssets
     // No story file has to know whether it sits at the top of Assets or in one of its folders.
     public static string Resolve(string fromAsset, string relative)
     {
-        var depth = Normalize(fromAsset);
-        var slash = depth.LastIndexOf('/');
-        depth = slash < 0 ? string.Empty : depth[..slash];
+        var folder = Normalize(fromAsset);
+        var slash = folder.LastIndexOf('/');
+        folder = slash < 0 ? string.Empty : folder[..slash];
 
-        var parts = new List<string>(depth.Length == 0 ? [] : depth.Split('/'));
+        var parts = new List<string>(folder.Length == 0 ? [] : folder.Split('/'));
         foreach (var part in Normalize(relative).Split('/'))
         {
             if (part == "..") { if (parts.Count > 0) parts.RemoveAt(parts.Count - 1); continue; }

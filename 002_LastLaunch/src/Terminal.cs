@@ -94,10 +94,10 @@ namespace LastLaunch
             if (_art.Value.Texture != IntPtr.Zero)
             {
                 int h = _art.Value.Size.Height;
-                int w = Math.Max(1, (int)Math.Round(_art.Value.Size.Width / (h * 14f / 18f)));
-                int state = _art.Value.Size.Width / w;
-                if (screen >= w) screen = screen == 5 ? 4 : 2;   //a sheet without this cell: the lit screen stands in for 5, the amber bar for the rest
-                MachineArt.Blit(_art.Value.Texture, screen * state, 0, state, h, x - state / 2, y - h);
+                int cells = Math.Max(1, (int)Math.Round(_art.Value.Size.Width / (h * 14f / 18f)));
+                int cellWidth = _art.Value.Size.Width / cells;
+                if (screen >= cells) screen = screen == 5 ? 4 : 2;   //a sheet without this cell: the lit screen stands in for 5, the amber bar for the rest
+                MachineArt.Blit(_art.Value.Texture, screen * cellWidth, 0, cellWidth, h, x - cellWidth / 2, y - h);
                 return;
             }
             Palette.Fill(x - 6, y - 16, 12, 16, Outline);
@@ -115,10 +115,10 @@ namespace LastLaunch
                 Palette.Fill(x - 3, y - 13, 6, 4, ScreenOn);
             else if (screen == 5 || screen == 6) //shock circuit glyph: blue on 5, grey on 6
             {
-                var door = screen == 5 ? SDLColors.FromRgb(150, 190, 255) : Palette.Grey;
-                Palette.Fill(x, y - 14, 2, 2, door);
-                Palette.Fill(x - 2, y - 12, 4, 1, door);
-                Palette.Fill(x - 2, y - 11, 2, 2, door);
+                var glyph = screen == 5 ? SDLColors.FromRgb(150, 190, 255) : Palette.Grey;
+                Palette.Fill(x, y - 14, 2, 2, glyph);
+                Palette.Fill(x - 2, y - 12, 4, 1, glyph);
+                Palette.Fill(x - 2, y - 11, 2, 2, glyph);
                 if (screen == 6) Palette.Fill(x - 3, y - 12, 6, 1, Palette.Red);
             }
             Palette.Fill(x - 3, y - 6, 6, 1, Palette.Hollis);   //footing
