@@ -12,7 +12,7 @@ public sealed class JunkChute : IWorldDrawable
 {
   public const int MinWait = 150;
   public const int MaxWait = 270;
-  public const int PowerModuleOneIn = 7;
+  public const int PowerCellOneIn = 7;
   public const int MaxPieces = 12;
   private const int OpenTicks = 14;
   public Point Mouth { get; }
@@ -52,7 +52,7 @@ public sealed class JunkChute : IWorldDrawable
     PointF from = new(Mouth.X, Mouth.Y + ChuteHeight - 2);
     Sfx.PlayAt("junkchute", from);
     float vx = (float)(_random.NextDouble() - 0.5) * 0.8f;
-    return _random.Next(PowerModuleOneIn) == 0 ? (null, PowerCell.Dropped(from, vx)) : (new JunkPiece(from, vx, _random), null);
+    return _random.Next(PowerCellOneIn) == 0 ? (null, PowerCell.Dropped(from, vx)) : (new JunkPiece(from, vx, _random), null);
   }
 
   private static (IntPtr Texture, Size Size)? _chuteArt, _pipeArt;
