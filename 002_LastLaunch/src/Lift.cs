@@ -113,8 +113,7 @@ public sealed class Lift : IWorldDrawable
         panel.Inflate(12, 8);
         if (!riding && !panel.IntersectsWith(who)) continue;
         /// A rider, or the panel of the stop the lift is at, sends it to the other stop.
-        int next = riding || i == _at ? 1 - _at : i;
-        _at = next;
+        _at = riding || i == _at ? 1 - _at : i;
         _moving = true;
         return LiftPress.Moved;
       }

@@ -112,7 +112,7 @@ namespace LastLaunch
 
         private PointF? RandomCeilingSpot(Camera camera)
         {
-            int tileH = ((BaseTileMap)_room.Map).TileHeight;
+            int tileH = _room.Map.TileHeight;
             float x = camera.ScrollX + 16 + (float)_random.NextDouble() * (camera.ViewWidth - 32);
             float y = camera.ScrollY + camera.ViewHeight * 0.75f;
             if (_room.IsSolidPoint(x, y)) return null;
