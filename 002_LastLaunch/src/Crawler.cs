@@ -59,7 +59,7 @@ public sealed class Crawler : IWorldDrawable
 
     public bool Dead { get; private set; }
 
-    /// <summary>The wheel matches this to the <c>crawler</c> node.</summary>
+    /// <summary>An id for this crawler, set by whoever places it.</summary>
     public string? Id { get; set; }
 
     /// <summary>

@@ -22,7 +22,7 @@ namespace LastLaunch
             _panel = Load("sprites/lift_panel.png");
         }
 
-        /// <summary>True when every picture was found.  LevelState falls back to the
+        /// <summary>True when every picture was found.  Lift falls back to the
         /// plain shapes when it is not.</summary>
         public bool Complete => _platform.Texture != IntPtr.Zero && _housing.Texture != IntPtr.Zero
             && _cable.Texture != IntPtr.Zero && _panel.Texture != IntPtr.Zero;

@@ -193,9 +193,9 @@ namespace LastLaunch
 
     public sealed class SavedMachine
     {
-        public string Id { get; set; } // DoorBlock group / Lift / Conveyor / shock barrier id
-        public bool Unlocked { get; set; }   // DoorBlock upgrade state
-        /// <summary>Lifts only: Idle / Rising / WaitingUp / Lowering / WaitingDown.</summary>
+        public string Id { get; set; } // Door / Lift / Conveyor / shock barrier id
+        public bool Unlocked { get; set; }   // a door or lift no longer locked
+        /// <summary>Door: open / closed; lift: its stop, 0 or 1; conveyor: its setting; shock barrier: on / off.</summary>
         public string? State { get; set; }
     }
 }
