@@ -52,8 +52,8 @@ namespace LastLaunch
         private Quakes(Room room, int minSeconds, int maxSeconds)
         {
             _room = room;
-            _minTicks = minSeconds * 60;
-            _maxTicks = Math.Max(minSeconds, maxSeconds) * 60;
+            _minTicks = minSeconds * GameTime.TicksPerSecond;
+            _maxTicks = Math.Max(minSeconds, maxSeconds) * GameTime.TicksPerSecond;
             _timer = _random.Next(_minTicks, _maxTicks + 1);
         }
 
@@ -112,7 +112,7 @@ namespace LastLaunch
 
         private PointF? RandomCeilingSpot(Camera camera)
         {
-            int tileH = ((BaseTileMap)_room.Map).TileHeight;
+            int tileH = _room.Map.TileHeight;
             float x = camera.ScrollX + 16 + (float)_random.NextDouble() * (camera.ViewWidth - 32);
             float y = camera.ScrollY + camera.ViewHeight * 0.75f;
             if (_room.IsSolidPoint(x, y)) return null;

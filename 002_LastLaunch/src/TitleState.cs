@@ -11,7 +11,7 @@ namespace LastLaunch
     /// </summary>
     public sealed class TitleState : BaseState
     {
-        const int W = 384, H = 216, FadeInTicks = 50, MenuY = 140, MenuStep = 15;
+        const int W = LastLaunchGame.PlayfieldWidth, H = LastLaunchGame.PlayfieldHeight, FadeInTicks = 50, MenuY = 140, MenuStep = 15;
         static readonly SDL.SDL_Color Plate = SDLColors.FromRgb(8, 10, 16, 170);
         static readonly SDL.SDL_Color Disabled = SDLColors.FromRgb(78, 82, 94);
         static readonly string[] Items = { "CONTINUE", "NEW GAME", "CONTROLS", "QUIT" };
@@ -26,7 +26,7 @@ namespace LastLaunch
 
         public TitleState(object sender, object[] args) : base(sender, args)
         {
-            Music.PlayTheme(.8f);
+            Music.PlayTheme(Music.TitleLevel);
             _anySave = SaveSlots.Any();
             _selected = _anySave ? ContinueItem : NewGameItem;
             var back = args is { Length: > 0 } ? args[0] as string : null;
@@ -87,7 +87,7 @@ namespace LastLaunch
             else
             {
                 Palette.Fill(0, 0, W, H, Palette.VaultBack);
-                Fonts.Big("LAST LAUNCH", W / 2, FadeInTicks, Palette.Amber, centered: true);
+                Fonts.Big("LAST LAUNCH", W / 2, 50, Palette.Amber, centered: true);
             }
         }
 
