@@ -163,7 +163,7 @@ public sealed class Character
     {
         return new Character(CharacterId.Wren, "WREN", Palette.Wren,
             width: 8, height: 18,
-            runSpeed: 1.6f, acceleration: 0.25f,   // his own (nimbler) feel
+            runSpeed: 1.6f, acceleration: 0.25f,   // her own (nimbler) feel
             jumpSpeed: 4.9f, climbSpeed: 1.3f)
         {
             Sprite = CharacterSprite.Wren,

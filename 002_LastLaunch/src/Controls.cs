@@ -259,7 +259,7 @@ namespace LastLaunch
             Blend(false);
             Palette.Outline(PanelX, PanelY, PanelW, PanelH, PanelEdge);
 
-            Fonts.Medium("CONTROLS", LabelX, PanelX, Palette.Amber, false);
+            Fonts.Medium("CONTROLS", LabelX, 10, Palette.Amber, false);
 
             // Tab strip with the leader buttons beside it.
             int x = 120;
